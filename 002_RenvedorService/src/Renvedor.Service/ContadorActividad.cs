@@ -1,0 +1,36 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Runtime.InteropServices;
+namespace Renvedor.Servicio{internal sealed class ContadorActividad:IDisposable{internal string Ruta{get;}
+internal Guid Generacion{get;}=Guid.NewGuid();private IntPtr consulta;private IntPtr contador;
+#pragma warning disable SYSLIB1054
+[DllImport("pdh.dll",CharSet=CharSet.Unicode)]private static extern uint PdhOpenQueryW(IntPtr fuente,UIntPtr usuario,out IntPtr consulta);
+[DllImport("pdh.dll",CharSet=CharSet.Unicode)]private static extern uint PdhAddEnglishCounterW(IntPtr consulta,string ruta,UIntPtr usuario,out IntPtr contador);
+[DllImport("pdh.dll",CharSet=CharSet.Unicode)]private static extern uint PdhAddCounterW(IntPtr consulta,string ruta,UIntPtr usuario,out IntPtr contador);
+[DllImport("pdh.dll",CharSet=CharSet.Unicode)]private static extern uint PdhGetCounterInfoW(IntPtr contador,byte explicacion,ref uint longitud,IntPtr datos);
+[DllImport("pdh.dll",CharSet=CharSet.Unicode)]private static extern uint PdhExpandWildCardPathW(IntPtr fuente,string ruta,IntPtr datos,ref uint caracteres,uint indicadores);
+[DllImport("pdh.dll",CharSet=CharSet.Unicode)]private static extern uint PdhParseCounterPathW(string ruta,IntPtr elementos,ref uint longitud,uint indicadores);
+[DllImport("pdh.dll")]private static extern uint PdhCollectQueryData(IntPtr consulta);
+[DllImport("pdh.dll")]private static extern uint PdhGetRawCounterValue(IntPtr contador,out uint tipo,out Muestra muestra);
+[DllImport("pdh.dll")]private static extern uint PdhCalculateCounterFromRawValue(IntPtr contador,uint formato,ref Muestra actual,ref Muestra anterior,out Resultado resultado);
+[DllImport("pdh.dll")]private static extern uint PdhGetFormattedCounterValue(IntPtr contador,uint formato,out uint tipo,out Resultado resultado);
+#pragma warning restore SYSLIB1054
+[DllImport("pdh.dll")]private static extern uint PdhCloseQuery(IntPtr consulta);
+[StructLayout(LayoutKind.Sequential)]internal struct FechaNativa{internal uint Baja;internal uint Alta;}
+[StructLayout(LayoutKind.Sequential,Pack=8)]internal struct Muestra{internal uint Estado;internal FechaNativa Fecha;internal long Primero;internal long Segundo;internal uint Multiplicidad;}
+[StructLayout(LayoutKind.Sequential)]private struct ElementosRuta{internal IntPtr Equipo;internal IntPtr Objeto;internal IntPtr Instancia;internal IntPtr Padre;internal uint Indice;internal IntPtr Contador;}
+[StructLayout(LayoutKind.Explicit,Size=16)]private struct Resultado{[FieldOffset(0)]internal uint Estado;[FieldOffset(8)]internal double Valor;}
+internal ContadorActividad(uint disco){Exigir(PdhOpenQueryW(IntPtr.Zero,UIntPtr.Zero,out consulta),"abrir consulta");try{Exigir(PdhAddEnglishCounterW(consulta,"\\PhysicalDisk(*)\\% Idle Time",UIntPtr.Zero,out var maestro),"traducir contador");var rutas=new List<string>();foreach(var ruta in Expandir(ObtenerRuta(maestro))){if(Corresponde(ObtenerInstancia(ruta),disco))rutas.Add(ruta);}if(rutas.Count!=1)throw new InvalidOperationException("topologia_no_soportada: instancia PDH no unívoca");Ruta=rutas[0];Exigir(PdhAddCounterW(consulta,Ruta,UIntPtr.Zero,out contador),"añadir instancia");}catch{Dispose();throw;}}
+internal Muestra Capturar(out uint tipo){Exigir(PdhCollectQueryData(consulta),"recoger extremo");Exigir(PdhGetRawCounterValue(contador,out tipo,out var muestra),"leer extremo");ExigirEstado(muestra.Estado);return muestra;}
+internal decimal Calcular(Muestra anterior,Muestra actual)=>(decimal)Calcular(contador,anterior,actual);
+internal decimal ReferenciaUltimoIntervalo(){Exigir(PdhGetFormattedCounterValue(contador,33280,out var tipo,out var resultado),"formato de referencia");ExigirEstado(resultado.Estado);return(decimal)Porcentaje(100-Porcentaje(resultado.Valor));}
+internal static bool Corresponde(string instancia,uint disco){if(string.IsNullOrEmpty(instancia))return false;var separador=instancia.IndexOf(' ');return uint.TryParse(separador<0?instancia:instancia.Substring(0,separador),NumberStyles.None,CultureInfo.InvariantCulture,out var n)&&n==disco;}
+private static string ObtenerRuta(IntPtr contador){uint t=0;if(PdhGetCounterInfoW(contador,0,ref t,IntPtr.Zero)!=0x800007D2||t<24UL+3UL*(uint)IntPtr.Size||t>8388608)throw new InvalidOperationException("No se obtuvo el tamaño de la ruta localizada.");var b=Marshal.AllocHGlobal((int)t);try{Exigir(PdhGetCounterInfoW(contador,0,ref t,b),"obtener ruta localizada");var puntero=Marshal.ReadIntPtr(b,24+2*IntPtr.Size);var ruta=Marshal.PtrToStringUni(puntero);if(string.IsNullOrEmpty(ruta))throw new InvalidOperationException("Ruta localizada vacía.");return ruta;}finally{Marshal.FreeHGlobal(b);}}
+private static List<string> Expandir(string ruta){uint longitud=0;uint estado=PdhExpandWildCardPathW(IntPtr.Zero,ruta,IntPtr.Zero,ref longitud,4);if(estado!=0x800007D2||longitud<2||longitud>4194304UL)throw new InvalidOperationException("No se pudo dimensionar la expansión PDH: "+estado.ToString("X8",CultureInfo.InvariantCulture));var buffer=Marshal.AllocHGlobal(checked((int)longitud*2));try{Exigir(PdhExpandWildCardPathW(IntPtr.Zero,ruta,buffer,ref longitud,4),"expandir instancias");var caracteres=new char[longitud];Marshal.Copy(buffer,caracteres,0,caracteres.Length);return new List<string>(new string(caracteres).Split(new[]{'\0'},StringSplitOptions.RemoveEmptyEntries));}finally{Marshal.FreeHGlobal(buffer);}}
+private static string ObtenerInstancia(string ruta){uint t=0;if(PdhParseCounterPathW(ruta,IntPtr.Zero,ref t,0)!=0x800007D2||t<(uint)Marshal.SizeOf<ElementosRuta>()||t>8388608)throw new InvalidOperationException("Ruta PDH no analizable.");var b=Marshal.AllocHGlobal(checked((int)t));try{Exigir(PdhParseCounterPathW(ruta,b,ref t,0),"analizar ruta");var e=Marshal.PtrToStructure<ElementosRuta>(b);if(e.Padre!=IntPtr.Zero||e.Indice!=0)return null;return Marshal.PtrToStringUni(e.Instancia);}finally{Marshal.FreeHGlobal(b);}}
+private static double Calcular(IntPtr contador,Muestra anterior,Muestra actual){ExigirEstado(anterior.Estado);ExigirEstado(actual.Estado);if(actual.Primero<anterior.Primero||actual.Segundo<=anterior.Segundo)throw new InvalidOperationException("lectura_inconsistente: acumuladores reiniciados");Exigir(PdhCalculateCounterFromRawValue(contador,33280,ref actual,ref anterior,out var resultado),"calcular intervalo propio");ExigirEstado(resultado.Estado);return Porcentaje(100-Porcentaje(resultado.Valor));}
+internal static double Porcentaje(double valor)=>double.IsNaN(valor)||double.IsInfinity(valor)||valor<-.01||valor>100.01?throw new InvalidOperationException("lectura_inconsistente: porcentaje PDH "+valor.ToString("R",CultureInfo.InvariantCulture)):Math.Max(0,Math.Min(100,valor));
+private static void ExigirEstado(uint estado){if(estado>1)throw new InvalidOperationException("contador_no_disponible: "+estado.ToString("X8",CultureInfo.InvariantCulture)){Data={["codigo_pdh"]=(long)estado}};}
+private static void Exigir(uint estado,string operacion){if(estado!=0)throw new InvalidOperationException(operacion+": PDH "+estado.ToString("X8",CultureInfo.InvariantCulture)){Data={["codigo_pdh"]=(long)estado}};}
+public void Dispose(){var a=consulta;consulta=IntPtr.Zero;if(a!=IntPtr.Zero)Exigir(PdhCloseQuery(a),"cerrar consulta");}}}
