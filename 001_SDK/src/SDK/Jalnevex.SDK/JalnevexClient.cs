@@ -139,7 +139,7 @@ namespace Jalnevex.SDK {
             var resume = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             lock (authenticationGate) { authenticationFailure=error; authenticationResume=resume; }
             try {
-                using(ct.Register(()=>resume.TrySetCanceled())) { Publish(JalnevexStatus.AuthorizationSuspended,httpStatus:error.StatusCode,failureReason:JalnevexFailureReason.SessionRejected); await resume.Task.ConfigureAwait(false); }
+                using(ct.Register(()=>resume.TrySetCanceled())) { Publish(JalnevexStatus.AuthenticationSuspended,httpStatus:error.StatusCode,failureReason:JalnevexFailureReason.SessionRejected); await resume.Task.ConfigureAwait(false); }
             } finally { lock(authenticationGate) if(authenticationResume==resume){authenticationResume=null;authenticationFailure=null;} }
         }
 
@@ -151,7 +151,7 @@ namespace Jalnevex.SDK {
                 ct.ThrowIfCancellationRequested();
                 try {
                     if (token == null) { await ConnectAsync(ct).ConfigureAwait(false); lock(applicationWorkGate) applicationWorkAccepting=true; }
-                    if (clock.Elapsed.TotalSeconds >= expiresAt) { token = null; Publish(JalnevexStatus.SessionExpired, failureReason: JalnevexFailureReason.SessionExpired); continue; }
+                    if (clock.Elapsed.TotalSeconds >= expiresAt) { token = null; Publish(JalnevexStatus.SessionLost, failureReason: JalnevexFailureReason.SessionExpired); continue; }
                     if(clock.Elapsed.TotalSeconds >= NextRefreshDue && heartbeatAt - clock.Elapsed.TotalSeconds >= 0.05) {
                         try { await RefreshAsync(ct).ConfigureAwait(false); }
                         catch(DeferredWorkException ex){ refreshRetryAt=clock.Elapsed.TotalSeconds+RetryPolicy.DelaySeconds(refreshBackoff, ex.RetryAfterSeconds); refreshBackoff=Math.Min(30, refreshBackoff*2); }
@@ -170,7 +170,7 @@ namespace Jalnevex.SDK {
                     await controlWake.WaitAsync(TimeSpan.FromSeconds(Math.Min(delay,86400)),ct).ConfigureAwait(false);
                 } catch (JalnevexApiException ex) when (NeedsLogin(ex)) {
                     token = null;
-                    Publish(JalnevexStatus.LoginRequired, httpStatus: ex.StatusCode);
+                    Publish(JalnevexStatus.SessionLost, httpStatus: ex.StatusCode);
                     await Task.Delay(TimeSpan.FromSeconds(RetryPolicy.DelaySeconds(1, 0)), ct).ConfigureAwait(false);
                 } catch (JalnevexApiException ex) when (AuthorizationRefused(ex)) {
                     await SuspendAuthenticationAsync(ex,ct).ConfigureAwait(false);
@@ -202,7 +202,7 @@ namespace Jalnevex.SDK {
                     break;
                 } catch (JalnevexApiException ex) when (NeedsLogin(ex) || ex.Action == "login_again") {
                     token = null;
-                    Publish(JalnevexStatus.LoginRequired, httpStatus: ex.StatusCode);
+                    Publish(JalnevexStatus.Retrying, httpStatus: ex.StatusCode);
                     await Task.Delay(TimeSpan.FromSeconds(RetryPolicy.DelaySeconds(1, 0)), ct).ConfigureAwait(false);
                 }
             }
@@ -293,7 +293,7 @@ namespace Jalnevex.SDK {
             var serializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }; string json=rawJson??(body == null ? null : serializer.Serialize(body)); int attempt = 0;
             while (true) {
                 ct.ThrowIfCancellationRequested();
-                if (authenticated && clock.Elapsed.TotalSeconds >= expiresAt) { Publish(JalnevexStatus.SessionExpired,failureReason:JalnevexFailureReason.SessionExpired,operation:route); throw new JalnevexApiException(403,"session_expired_locally","login_required",null); }
+                if (authenticated && clock.Elapsed.TotalSeconds >= expiresAt) { Publish(JalnevexStatus.SessionLost,failureReason:JalnevexFailureReason.SessionExpired,operation:route); throw new JalnevexApiException(403,"session_expired_locally","login_required",null); }
                 int? statusCode=null; JalnevexFailureReason? reason=null; TimeSpan? deferredRetryAfter=null;
                 try {
                     using (var attemptTimeout = CancellationTokenSource.CreateLinkedTokenSource(ct)) {
@@ -324,7 +324,7 @@ namespace Jalnevex.SDK {
                             return data; } } } } }
                 catch (HttpRequestException) { reason = JalnevexFailureReason.NetworkUnavailable; }
                 catch (OperationCanceledException) when (!ct.IsCancellationRequested) { reason = JalnevexFailureReason.RequestTimeout; }
-                Publish(JalnevexStatus.LoginRequired,httpStatus:statusCode,failureReason:reason,operation:route);
+                Publish(JalnevexStatus.Retrying,httpStatus:statusCode,failureReason:reason,operation:route);
                 if (yieldOnTransient) throw new DeferredWorkException(deferredRetryAfter?.TotalSeconds ?? 0);
                 if(route=="heartbeat") throw new DeferredHeartbeatException(deferredRetryAfter?.TotalSeconds ?? 0);
                 double boundedBackoff=Math.Min(30,Math.Pow(2,Math.Min(attempt++,5)));
@@ -470,7 +470,7 @@ namespace Jalnevex.SDK {
                 var raw=await SendAsync("telemetria",null,true,ct,true,deadline,telemetryBatch.Payload).ConfigureAwait(false);var response=TelemetryIngestionResult.Parse(TelemetryJson.Serialize(raw));
                 options.TelemetryBuffer.CompleteBatch(response); string id=telemetryBatch.RequestId; telemetryBatch=null;
                 telemetryDue=clock.Elapsed.TotalSeconds+options.TelemetrySendInterval.TotalSeconds;
-                telemetryBackoff=1; PublishTelemetry(response.Rejected==0?TelemetryDeliveryStatus.Accepted:response.Accepted==0?TelemetryDeliveryStatus.Rejected:TelemetryDeliveryStatus.PartiallyRejected,id,response.Accepted,response.Rejected);
+                telemetryBackoff=1; PublishTelemetry(response.Rejected==0?TelemetryDeliveryStatus.Confirmed:response.Accepted==0?TelemetryDeliveryStatus.Rejected:TelemetryDeliveryStatus.PartiallyRejected,id,response.Accepted,response.Rejected);
                 if(raw.ContainsKey("coordinacion")) coordinationResponse=raw;
             } catch(DeferredWorkException ex) {
                 telemetryDue=clock.Elapsed.TotalSeconds+RetryPolicy.DelaySeconds(telemetryBackoff,ex.RetryAfterSeconds);telemetryBackoff=Math.Min(30,telemetryBackoff*2);PublishTelemetry(TelemetryDeliveryStatus.Retrying,telemetryBatch==null?null:telemetryBatch.RequestId);
