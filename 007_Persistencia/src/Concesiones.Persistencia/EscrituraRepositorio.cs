@@ -174,7 +174,7 @@ VALUES(@categoria,@clave,@tag,@nativa,@contexto) ON CONFLICT(category,[key],tag_
     }
     internal void ReservarPublicacionRed(IdentidadSenal identidad) {
         ExigirActiva();
-        if(CatalogoBasico.Obtener(identidad.Clave).TipoRecurso!=TipoRecursoSenal.Red)
+        if(CatalogoBasico.Obtener(identidad.Clave).TipoRecurso!=TipoRecursoSenal.Nic)
             throw new ArgumentException("La reserva solo corresponde a red.");
         if(RepositorioConfiguracion.EjecutarSql(conexion,transaccion,
             "UPDATE signal_publication SET state=CASE WHEN state='pendiente' THEN 'iniciada' ELSE state END WHERE category=@categoria AND [key]=@clave AND tag_normalized=@tag;",

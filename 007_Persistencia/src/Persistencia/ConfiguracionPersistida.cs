@@ -7,6 +7,33 @@ using Renvedor.Contratos;
 
 namespace Renvedor.Persistencia
 {
+    /// <summary>Instantánea inmutable de la configuración durable; cada cambio publica otra instancia.</summary>
+    public sealed class ConfiguracionPersistida
+    {
+        public Guid Epoca { get; }
+        public long Revision { get; }
+        public string RevisionTexto { get; }
+        public string Url { get; }
+        public Guid? Agente { get; }
+        public Guid? GeneracionBuffer { get; }
+        public string ConfiguracionGlobalJson { get; }
+        public bool SecretoConfigurado { get; }
+        public IReadOnlyList<AjustePersistido> Ajustes { get; }
+        public ConfiguracionPersistida(Guid epoca, long revision, string url, Guid? agente, Guid? generacionBuffer,
+            string configuracionGlobalJson, bool secretoConfigurado, IList<AjustePersistido> ajustes)
+        {
+            Epoca = epoca; Revision = revision; RevisionTexto = revision.ToString(CultureInfo.InvariantCulture);
+            Url = url; Agente = agente; GeneracionBuffer = generacionBuffer;
+            ConfiguracionGlobalJson = configuracionGlobalJson ?? throw new ArgumentNullException("configuracionGlobalJson");
+            SecretoConfigurado = secretoConfigurado;
+            Ajustes = new ReadOnlyCollection<AjustePersistido>(new List<AjustePersistido>(ajustes));
+        }
+        public ConfiguracionPersistida ConGeneracion(Guid? generacion)
+        {
+            return new ConfiguracionPersistida(Epoca, Revision, Url, Agente, generacion, ConfiguracionGlobalJson, SecretoConfigurado, Ajustes.ToList());
+        }
+    }
+
     public sealed class SolicitudConfiguracionDdns
     {
         public Guid Solicitud { get; }
@@ -46,7 +73,7 @@ namespace Renvedor.Persistencia
         public EnlaceRecurso(AjustePersistido ajuste, string identidadNativa, string contextoJson)
         {
             Ajuste = ajuste ?? throw new ArgumentNullException("ajuste");
-            if (CatalogoBasico.Obtener(ajuste.Identidad.Clave).TipoRecurso == TipoRecursoSenal.Ninguno ||
+            if (CatalogoBasico.Obtener(ajuste.Identidad.Clave).TipoRecurso == TipoRecursoSenal.Global ||
                 identidadNativa == null || identidadNativa.Length > 1024 || contextoJson == null || contextoJson.Length > 8192 ||
                 !(new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(contextoJson) as Dictionary<string, object> != null))
                 throw new ArgumentException("Enlace de recurso inválido.");

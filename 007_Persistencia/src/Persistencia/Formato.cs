@@ -40,8 +40,8 @@ namespace Renvedor.Persistencia
         {
             Registro = resultado;
             Resultado = incidencia || resultado.Resultado == "committed_with_issue"
-                ? ResultadoOperacion.Aceptado_con_incidencia
-                : resultado.Resultado == "failed" ? ResultadoOperacion.Rechazado : ResultadoOperacion.Aceptado;
+                ? ResultadoOperacion.ConfirmadoConIncidencia
+                : resultado.Resultado == "failed" ? ResultadoOperacion.Fallido : ResultadoOperacion.Correcto;
             Codigo = codigo ?? resultado.CodigoIncidencia ??
                 (incidencia ? "configuracion_confirmada_con_incidencia" : null);
             Epoca = resultado.Epoca; Revision = resultado.Revision.ToString(CultureInfo.InvariantCulture);

@@ -22,7 +22,7 @@ namespace Renvedor.Persistencia
         public AjustePersistido(string clave, string nombreOriginal, ConfiguracionSenal configuracion,
             string publicacionRed = null)
         {
-            NombreOriginal = CatalogoBasico.Obtener(clave).TipoRecurso == TipoRecursoSenal.Identificador && nombreOriginal != null
+            NombreOriginal = CatalogoBasico.Obtener(clave).TipoRecurso == TipoRecursoSenal.Nic && nombreOriginal != null
                 ? nombreOriginal.Normalize(NormalizationForm.FormC) : nombreOriginal;
             Identidad = CatalogoBasico.CrearIdentidad(clave, NombreOriginal);
             Configuracion = configuracion ?? throw new ArgumentNullException("configuracion");

@@ -96,7 +96,7 @@ using(var comando=CrearComando(conexion,null,"SELECT s.category,s.[key],s.tag_no
 var clave=lector.GetString(1); var definicion=CatalogoBasico.Obtener(clave); var campos=new Dictionary<string,object> {
 {"habilitada",lector.GetInt64(3)==1},{"ventana_segundos",lector.GetInt64(4)},{"histeresis_puntos",Decimal.Parse(lector.GetString(5),CultureInfo.InvariantCulture)},{"trazabilidad_segundos",lector.GetInt64(6)}
 };
-if(definicion.TipoRecurso==TipoRecursoSenal.Red) { campos.Add("emitir_sin_medicion_valida",lector.GetInt64(8)==1); if(lector.IsDBNull(9)) throw new ErrorPersistencia("base_corrupta","Falta el antecedente de publicación de una NIC."); }
+if(definicion.TipoRecurso==TipoRecursoSenal.Nic) { campos.Add("emitir_sin_medicion_valida",lector.GetInt64(8)==1); if(lector.IsDBNull(9)) throw new ErrorPersistencia("base_corrupta","Falta el antecedente de publicación de una NIC."); }
 else if(lector.GetInt64(8)!=0 || !lector.IsDBNull(9)) throw new ErrorPersistencia("configuracion_invalida","Una señal ajena a red contiene estado de publicación NIC.");
 var ajuste=new AjustePersistido(clave,lector.IsDBNull(7)?null:lector.GetString(7),ConfiguracionSenal.DesdeCampos(definicion,campos),lector.IsDBNull(9)?null:lector.GetString(9));
 if(lector.GetString(0)!=ajuste.Identidad.Categoria || lector.GetString(2)!=(ajuste.Identidad.Tag??"")) throw new ErrorPersistencia("configuracion_invalida","La identidad durable de una señal no coincide con el recurso original.");
