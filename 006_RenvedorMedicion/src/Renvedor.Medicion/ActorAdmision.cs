@@ -141,17 +141,17 @@ namespace Renvedor.Medicion
             {
                 estado.Selector.PrepararPublicacion(candidata);
                 resultado = admisor.Admitir(candidata.Observacion, SignalPriority.Normal) ?? new ResultadoAdmision(
-                    TipoAdmision.FalloIndividual, "resultado_admision_ausente");
+                    TipoAdmision.FalloSenal, "resultado_admision_ausente");
             }
-            catch (ErrorReservaPublicacion e) { resultado = new ResultadoAdmision(TipoAdmision.FalloIndividual, "publicacion_red_" + e.Codigo); }
-            catch (Exception) { resultado = new ResultadoAdmision(TipoAdmision.FalloIndividual,
+            catch (ErrorReservaPublicacion e) { resultado = new ResultadoAdmision(TipoAdmision.FalloSenal, "publicacion_red_" + e.Codigo); }
+            catch (Exception) { resultado = new ResultadoAdmision(TipoAdmision.FalloSenal,
                     estado.Selector.InicioRedPendiente ? "publicacion_no_persistida" : "excepcion_admision"); }
             lock (puerta)
             {
                 try
                 {
                     var ahora = reloj.TiempoMonotonico; estado.UltimoCodigo = resultado.Codigo;
-                    if (resultado.Tipo == TipoAdmision.Aceptada)
+                    if (resultado.Tipo == TipoAdmision.Admitida)
                     {
                         estado.Selector.ConfirmarAdmision(candidata, true, resultado.AdmitidaEn ?? ahora);
                         estado.UltimaAdmitida = candidata.Observacion;

@@ -79,11 +79,11 @@ internal static class MetadatosObservacion
     {
         try {
             if (causa != null && !causas.Contains(causa)) throw new ArgumentException("Causa no contractual.");
-            bool conMagnitud = calidad == TelemetryQuality.Trusted || calidad == TelemetryQuality.Estimated;
+            bool conMagnitud = calidad == TelemetryQuality.Valid || calidad == TelemetryQuality.Partial;
             if (conMagnitud && identidad.Clave != "disco_espacio" && lectura.Periodo == null)
                 throw new ArgumentException("Falta periodo temporal.");
             if (conMagnitud && identidad.Clave == "disco_espacio") {
-                if (lectura.Periodo != null || calidad == TelemetryQuality.Estimated)
+                if (lectura.Periodo != null || calidad == TelemetryQuality.Partial)
                     throw new ArgumentException("Espacio requiere lectura puntual.");
             }
             if (conMagnitud && lectura.Periodo != null) {
@@ -134,7 +134,7 @@ internal static class MetadatosObservacion
             datos.Add("detalle", "No se pudo representar el contexto de la medición.");
             if (causa != null && causas.Contains(causa)) datos.Add("causa_original", causa);
             return new ConstruccionObservacion { MetadatosInvalidos = true,
-                Observacion = Crear(identidad, lectura, -1m, TelemetryQuality.ReadingFailed, Serializar(datos), "No se pudo representar el contexto de la medición.") };
+                Observacion = Crear(identidad, lectura, -1m, TelemetryQuality.ReadError, Serializar(datos), "No se pudo representar el contexto de la medición.") };
         }
     }
     private static readonly HashSet<string> causas = new HashSet<string>(new[] {
@@ -191,7 +191,7 @@ internal static class MetadatosObservacion
     }
     private static TelemetryObservation Crear(IdentidadSenal identidad, LecturaObservable lectura, decimal valor, TelemetryQuality calidad, string metadatos, string detalle) {
         return TelemetryObservation.Number(identidad.Categoria, identidad.Clave, valor, lectura.Instante.Utc,
-            new TelemetryObservationOptions { Tag = identidad.Tag, Unit = "%", Quality = calidad, Origin = TelemetryOrigin.Local,
+            new TelemetryObservationOptions { Tag = identidad.Tag, Unit = "%", Quality = calidad, Origin = TelemetryOrigin.Direct,
                 Severity = TelemetrySeverity.Info, SignalDefinition = CatalogoBasico.Obtener(identidad.Clave).CrearDefinicionSdk(identidad),
                 MetadataJson = metadatos, HumanDetail = detalle == null ? null : Acotar(detalle, 256) });
     }

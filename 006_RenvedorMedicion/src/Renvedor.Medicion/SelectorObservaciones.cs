@@ -42,7 +42,7 @@ namespace Renvedor.Medicion
             this.configuracion = configuracion ?? throw new ArgumentNullException(nameof(configuracion));
             this.incidencia = incidencia ?? throw new ArgumentNullException(nameof(incidencia));
             this.reservarInicio = reservarInicio;
-            if (CatalogoBasico.Obtener(identidad.Clave).TipoRecurso == TipoRecursoSenal.Red)
+            if (CatalogoBasico.Obtener(identidad.Clave).TipoRecurso == TipoRecursoSenal.Nic)
             {
                 this.publicacionRed = publicacionRed ?? "pendiente";
                 if (this.publicacionRed != "pendiente"
@@ -85,10 +85,10 @@ namespace Renvedor.Medicion
             decimal valor;
             string causa = lectura.Causa;
             bool completa = lectura.Tipo == TipoEvaluacionVentana.Completa;
-            bool degradadaOculta = calidadObservada == JalnevexTelemetryQuality.Degraded;
+            bool degradadaOculta = calidadObservada == JalnevexTelemetryQuality.ReadError;
             if (lectura.Tipo == TipoEvaluacionVentana.Fallo)
             {
-                calidad = JalnevexTelemetryQuality.Degraded;
+                calidad = JalnevexTelemetryQuality.ReadError;
                 valor = -1;
                 causa = causa ?? "lectura_fallida";
             }
@@ -96,7 +96,7 @@ namespace Renvedor.Medicion
             {
                 if (degradadaOculta && !completa)
                 {
-                    calidad = JalnevexTelemetryQuality.Degraded;
+                    calidad = JalnevexTelemetryQuality.ReadError;
                     valor = -1;
                     causa = causaObservada;
                 }
@@ -106,7 +106,7 @@ namespace Renvedor.Medicion
                 if (valor < new decimal(1, 0, 0, true, 2) ||
                     valor > new decimal(10001, 0, 0, false, 2))
                 {
-                    calidad = JalnevexTelemetryQuality.Degraded;
+                    calidad = JalnevexTelemetryQuality.ReadError;
                     valor = -1;
                     causa = "lectura_inconsistente";
                     completa = false;
@@ -115,7 +115,7 @@ namespace Renvedor.Medicion
                 {
                     valor = decimal.Round(Math.Max(0m, Math.Min(100m, valor)), 2,
                         MidpointRounding.ToEven);
-                    calidad = completa ? JalnevexTelemetryQuality.Ok
+                    calidad = completa ? JalnevexTelemetryQuality.Valid
                         : JalnevexTelemetryQuality.Partial;
                     causa = null;
                 }
@@ -123,7 +123,7 @@ namespace Renvedor.Medicion
             }
             else if (degradadaOculta)
             {
-                calidad = JalnevexTelemetryQuality.Degraded;
+                calidad = JalnevexTelemetryQuality.ReadError;
                 valor = -1;
                 causa = causaObservada;
             }
@@ -136,18 +136,18 @@ namespace Renvedor.Medicion
             else return null;
             // Sin permiso explícito, solo una medición completa válida abre la primera publicación de red.
             if (InicioRedPendiente && !inicioSeleccionado && !configuracion.EmitirSinMedicionValida
-                && (!completa || calidad != JalnevexTelemetryQuality.Ok)) return null;
+                && (!completa || calidad != JalnevexTelemetryQuality.Valid)) return null;
             bool mismaDegradada = calidadObservada == calidad && causaObservada == causa;
             if (lectura.ReiniciaReferencia ||
-                (!mismaDegradada && calidad != JalnevexTelemetryQuality.Ok) ||
-                (cambio && calidad != JalnevexTelemetryQuality.Ok)) versionCompleta++;
+                (!mismaDegradada && calidad != JalnevexTelemetryQuality.Valid) ||
+                (cambio && calidad != JalnevexTelemetryQuality.Valid)) versionCompleta++;
             bool trazabilidad = ultimaAdmision.HasValue &&
                 lectura.Instante.Monotonico - ultimaAdmision.Value >=
                     TimeSpan.FromSeconds((double)configuracion.TrazabilidadSegundos);
             bool recuperacionPendiente = completa &&
                 (completaAdmitida != versionCompleta || !ultimoComparable.HasValue);
             string criterio;
-            if (calidad == JalnevexTelemetryQuality.Degraded)
+            if (calidad == JalnevexTelemetryQuality.ReadError)
             {
                 if (mismaDegradada && !cambio && !trazabilidad) return null;
                 criterio = !mismaDegradada ? "fallo" : (cambio ? "cambio_contexto" : "mantenimiento");
@@ -163,14 +163,14 @@ namespace Renvedor.Medicion
                 criterio = "cambio_contexto";
             else return null;
 
-            string criterioInvalido = calidadObservada == JalnevexTelemetryQuality.Degraded
+            string criterioInvalido = calidadObservada == JalnevexTelemetryQuality.ReadError
                 && causaObservada == "metadatos_invalidos"
                     ? (cambio ? "cambio_contexto" : "mantenimiento") : "fallo";
             ConstruccionObservacion construida = MetadatosObservacion.Construir(
                 identidad, lectura, valor, calidad, criterio, causa, criterioInvalido);
             if (construida.MetadatosInvalidos)
             {
-                calidad = JalnevexTelemetryQuality.Degraded;
+                calidad = JalnevexTelemetryQuality.ReadError;
                 causa = "metadatos_invalidos";
                 valor = -1;
                 criterio = criterioInvalido;
@@ -183,7 +183,7 @@ namespace Renvedor.Medicion
             if (InicioRedPendiente && !inicioSeleccionado)
             {
                 if (!configuracion.EmitirSinMedicionValida &&
-                    (!completa || calidad != JalnevexTelemetryQuality.Ok)) return null;
+                    (!completa || calidad != JalnevexTelemetryQuality.Valid)) return null;
                 inicioSeleccionado = true;
             }
             calidadObservada = calidad;
@@ -192,7 +192,7 @@ namespace Renvedor.Medicion
                 ? versionCompleta - 1 : versionCompleta;
             return new CandidataObservacion(this, construida.Observacion, valor, calidad,
                 criterio, causa, !mismaDegradada || cambio, versionAdmitida,
-                completa && calidad == JalnevexTelemetryQuality.Ok, lectura.Instante.Monotonico);
+                completa && calidad == JalnevexTelemetryQuality.Valid, lectura.Instante.Monotonico);
         }
 
         internal void PrepararPublicacion(CandidataObservacion candidata)

@@ -76,7 +76,7 @@ namespace Renvedor.IntegracionSdk
                     > TimeSpan.FromSeconds(75))
                     catalogoDdns = new CatalogoDdns(
                         generacion, clienteDdns, catalogoDdns, catalogoDdns.ConsultaUtc,
-                        "ddns_catalogo_no_vigente");
+                        "ddns_catalogo_no_vigente", false);
                 if (intencionDdns != null && !intencionDdns.IsCompleted) return;
                 if (consultaDdns != null)
                 {
@@ -84,7 +84,7 @@ namespace Renvedor.IntegracionSdk
                     cancelarDdns.Dispose(); cancelarDdns = null; consultaDdns = null;
                 }
                 EstadoSesionSdk e = ConsultarEstadoSdk();
-                if (e.Conexion != EstadoConexion.Operativo || e.FalloControl)
+                if (e.Conexion != EstadoConexion.Conectado || e.FalloControl)
                 { InvalidarDdnsDentro(); return; }
                 if (reloj.TiempoMonotonico < siguienteDdns) return;
                 lock (puerta)
@@ -155,7 +155,7 @@ namespace Renvedor.IntegracionSdk
                 {
                     if (identidad != clienteDdns) return;
                     catalogoDdns = new CatalogoDdns(
-                        generacion, identidad, catalogoDdns, consulta, codigo);
+                        generacion, identidad, catalogoDdns, consulta, codigo, false);
                     fallosDdns = Math.Min(fallosDdns + 1, 5);
                     siguienteDdns = reloj.TiempoMonotonico + TimeSpan.FromSeconds(Math.Min(60, 5 * (1 << (fallosDdns - 1))));
                 }
@@ -166,7 +166,7 @@ namespace Renvedor.IntegracionSdk
         {
             cancelarDdns?.Cancel(); cancelarIntencionDdns?.Cancel();
             if (catalogoDdns?.Vigente == true) catalogoDdns = new CatalogoDdns(generacion, clienteDdns, catalogoDdns,
-                catalogoDdns.ConsultaUtc, "ddns_catalogo_no_vigente");
+                catalogoDdns.ConsultaUtc, "ddns_catalogo_no_vigente", false);
             siguienteDdns = TimeSpan.Zero;
         }
 
@@ -197,7 +197,7 @@ namespace Renvedor.IntegracionSdk
                 if (Volatile.Read(ref parando) != 0 || Volatile.Read(ref reiniciando) != 0
                     || (intencionDdns != null && !intencionDdns.IsCompleted)
                     || (consultaDdns != null && !consultaDdns.IsCompleted)
-                    || ConsultarEstadoSdk().Conexion != EstadoConexion.Operativo) return false;
+                    || ConsultarEstadoSdk().Conexion != EstadoConexion.Conectado) return false;
                 cancelarIntencionDdns?.Dispose(); cancelarIntencionDdns = null; intencionDdns = null;
                 JalnevexClient actual;
                 lock (puerta)
@@ -219,7 +219,7 @@ namespace Renvedor.IntegracionSdk
             {
                 if (catalogoDdns != null) catalogoDdns = new CatalogoDdns(
                     generacion, clienteDdns, catalogoDdns, catalogoDdns.ConsultaUtc,
-                    "ddns_catalogo_no_vigente");
+                    "ddns_catalogo_no_vigente", false);
                 siguienteDdns = TimeSpan.Zero;
             }
         }
@@ -281,28 +281,28 @@ namespace Renvedor.IntegracionSdk
                 }
                 switch (aviso.Status)
                 {
-                    case JalnevexStatus.AuthenticationStarted:
+                    case JalnevexStatus.Connecting:
                         if (!falloControl) conexion = EstadoConexion.Conectando; break;
-                    case JalnevexStatus.Authenticated: case JalnevexStatus.HeartbeatCompleted:
-                    case JalnevexStatus.SessionRefreshed:
-                        if (aviso.Status == JalnevexStatus.HeartbeatCompleted && latidos < long.MaxValue)
+                    case JalnevexStatus.Connected: case JalnevexStatus.HeartbeatAccepted:
+                    case JalnevexStatus.SessionRenewed:
+                        if (aviso.Status == JalnevexStatus.HeartbeatAccepted && latidos < long.MaxValue)
                             latidos++;
-                        if (!falloControl) { conexion = EstadoConexion.Operativo; codigoControl = null;
+                        if (!falloControl) { conexion = EstadoConexion.Conectado; codigoControl = null;
                             operacionControl = null; motivoControl = null; estadoHttpControl = null; }
                         break;
-                    case JalnevexStatus.HeartbeatRetrying: case JalnevexStatus.SessionExpired:
-                        if (aviso.Status == JalnevexStatus.SessionExpired && sesionesPerdidas < long.MaxValue)
+                    case JalnevexStatus.Retrying: case JalnevexStatus.SessionLost:
+                        if (aviso.Status == JalnevexStatus.SessionLost && sesionesPerdidas < long.MaxValue)
                             sesionesPerdidas++;
                         if (!falloControl) { conexion = EstadoConexion.Reintentando;
-                            codigoControl = aviso.Status == JalnevexStatus.SessionExpired
+                            codigoControl = aviso.Status == JalnevexStatus.SessionLost
                                 ? "sesion_perdida" : "conexion_reintentando"; }
                         break;
                     case JalnevexStatus.AuthenticationSuspended:
-                        conexion = EstadoConexion.Suspendida;
+                        conexion = EstadoConexion.AutenticacionSuspendida;
                         codigoControl = "autenticacion_suspendida"; break;
-                    case JalnevexStatus.ConfigurationUpdated: configuracionSesion = true; break;
-                    case JalnevexStatus.Failed:
-                        falloControl = true; conexion = EstadoConexion.Fallo;
+                    case JalnevexStatus.ConfigurationApplied: configuracionSesion = true; break;
+                    case JalnevexStatus.Faulted:
+                        falloControl = true; conexion = EstadoConexion.FalloControl;
                         codigoControl = "fallo_control_sdk"; break;
                     case JalnevexStatus.Stopped: conexion = EstadoConexion.Detenido; break;
                 }
@@ -317,16 +317,16 @@ namespace Renvedor.IntegracionSdk
                 switch (aviso.Status)
                 {
                     case TelemetryDeliveryStatus.Paused:
-                        pausa = true; entrega = EstadoEntrega.Pausado; codigoEntrega = "entrega_pausada"; break;
+                        pausa = true; entrega = EstadoEntrega.Pausada; codigoEntrega = "entrega_pausada"; break;
                     case TelemetryDeliveryStatus.Retrying:
                         entrega = EstadoEntrega.Reintentando; codigoEntrega = "entrega_reintentando"; break;
                     case TelemetryDeliveryStatus.Resumed:
-                        pausa = false; entrega = EstadoEntrega.Operativo; codigoEntrega = null; break;
-                    case TelemetryDeliveryStatus.Accepted: case TelemetryDeliveryStatus.Rejected:
-                        rechazos = true; entrega = EstadoEntrega.Operativo;
+                        pausa = false; entrega = EstadoEntrega.Disponible; codigoEntrega = null; break;
+                    case TelemetryDeliveryStatus.PartiallyRejected: case TelemetryDeliveryStatus.Rejected:
+                        rechazos = true; entrega = EstadoEntrega.Disponible;
                         codigoEntrega = "rechazos_pendientes"; break;
-                    case TelemetryDeliveryStatus.Drained:
-                        entrega = EstadoEntrega.Operativo; if (!rechazos) codigoEntrega = null; break;
+                    case TelemetryDeliveryStatus.Confirmed:
+                        entrega = EstadoEntrega.Disponible; if (!rechazos) codigoEntrega = null; break;
                 }
             }
             Interlocked.Exchange(ref refrescarEstadisticas, 1);
@@ -344,7 +344,7 @@ namespace Renvedor.IntegracionSdk
         {
             lock (puertaEstado)
             {
-                falloControl = true; conexion = EstadoConexion.Fallo; codigoControl = codigo;
+                falloControl = true; conexion = EstadoConexion.FalloControl; codigoControl = codigo;
             }
             Notificar(codigo);
         }
@@ -382,7 +382,7 @@ namespace Renvedor.IntegracionSdk
             SaludSdkLocal tercerCuarto = salud;
             lock (puertaEstado)
                 return new EstadoSesionSdk(
-                    conexion, tercerCuarto.Abierto ? entrega : EstadoEntrega.Cerrado, falloControl, pausa,
+                    conexion, tercerCuarto.Abierto ? entrega : EstadoEntrega.BufferNoDisponible, falloControl, pausa,
                     rechazos || (tercerCuarto.Estadisticas != null
                         && tercerCuarto.Estadisticas.Rejected > 0),
                     configuracionSesion, latidos, sesionesPerdidas, codigoControl,
@@ -397,7 +397,7 @@ namespace Renvedor.IntegracionSdk
             {
                 rechazados = new VistaRechazadosSdk(
                     buffer.ReadRejected(100).Select(r => new RechazoResumido(r)),
-                    salud.Estadisticas?.Rejected, reloj.AhoraUtc);
+                    salud.Estadisticas?.Rejected, reloj.AhoraUtc, null);
             }
             catch (Exception)
             {
@@ -412,7 +412,7 @@ namespace Renvedor.IntegracionSdk
             lock (puerta)
             {
                 ExigirOperacionDisponible();
-                if (ConsultarEstadoSdk().Conexion != EstadoConexion.Suspendida) return false;
+                if (ConsultarEstadoSdk().Conexion != EstadoConexion.AutenticacionSuspendida) return false;
                 try { cliente.RetryAuthentication(); return true; }
                 catch (InvalidOperationException) { return false; }
             }
@@ -488,7 +488,7 @@ namespace Renvedor.IntegracionSdk
                     lock (puertaEstado)
                     {
                         falloControl = false; pausa = false; configuracionSesion = false;
-                        conexion = EstadoConexion.Detenido; entrega = EstadoEntrega.Operativo;
+                        conexion = EstadoConexion.Detenido; entrega = EstadoEntrega.Disponible;
                         codigoControl = null; codigoEntrega = null; operacionControl = null;
                         motivoControl = null; estadoHttpControl = null;
                     }
@@ -613,17 +613,17 @@ namespace Renvedor.IntegracionSdk
             if (observacion == null || prioridad != SignalPriority.Normal)
                 throw new ArgumentException("Se requiere observación y prioridad Normal.");
             if (Volatile.Read(ref parando) != 0) return new ResultadoAdmision(
-                TipoAdmision.RechazadaRegenerable, "admision_detenida");
+                TipoAdmision.FalloGlobal, "admision_detenida");
             if (Volatile.Read(ref reiniciando) != 0) return new ResultadoAdmision(
-                TipoAdmision.RechazadaRegenerable, "sdk_reiniciando");
+                TipoAdmision.FalloGlobal, "sdk_reiniciando");
             lock (puerta)
             {
                 if (Volatile.Read(ref parando) != 0) return new ResultadoAdmision(
-                    TipoAdmision.RechazadaRegenerable, "admision_detenida");
+                    TipoAdmision.FalloGlobal, "admision_detenida");
                 if (Volatile.Read(ref reiniciando) != 0) return new ResultadoAdmision(
-                    TipoAdmision.RechazadaRegenerable, "sdk_reiniciando");
+                    TipoAdmision.FalloGlobal, "sdk_reiniciando");
                 if (cliente == null) return new ResultadoAdmision(
-                    TipoAdmision.RechazadaRegenerable, salud.Codigo);
+                    TipoAdmision.FalloGlobal, salud.Codigo);
                 try
                 {
                     antesDeAdmitir?.Invoke();
@@ -642,7 +642,7 @@ namespace Renvedor.IntegracionSdk
                     ActualizarEstadisticas(false, codigo, null);
                     Notificar(codigo);
                     return new ResultadoAdmision(codigo == "signal_definition_conflict"
-                        ? TipoAdmision.RechazadaTerminal : TipoAdmision.RechazadaRegenerable, codigo);
+                        ? TipoAdmision.ConflictoDefinicion : TipoAdmision.FalloGlobal, codigo);
                 }
                 catch (Exception error)
                 {
@@ -651,7 +651,7 @@ namespace Renvedor.IntegracionSdk
                         generacion, true, false, salud.Estadisticas, salud.EstadisticasEnUtc,
                         codigo, Nativo(error), salud.UltimaObservacionAdmitida, true);
                     Notificar(codigo);
-                    return new ResultadoAdmision(TipoAdmision.RechazadaRegenerable, codigo);
+                    return new ResultadoAdmision(TipoAdmision.FalloGlobal, codigo);
                 }
             }
         }

@@ -18,7 +18,7 @@ namespace Renvedor.IntegracionSdk
         {
             lock (puerta)
             {
-                if (propietario == null) return new ResultadoAdmision(TipoAdmision.Aplazado, "cambio_destino_en_curso", null, null);
+                if (propietario == null) return new ResultadoAdmision(TipoAdmision.FalloGlobal, "cambio_destino_en_curso", null, null);
                 return propietario.Admitir(observacion, prioridad);
             }
         }
