@@ -72,7 +72,7 @@ internal MutacionesWpf(IFuenteConsultaWpf fuente,ILanzadorMutacionWpf lanzador){
 internal async Task<PreparacionWpf>Preparar(VistaWpf vista,string tipo,Dictionary<string,object?>cuerpo,CancellationToken cancelar){
     if(vista==null||!vista.Disponible||string.IsNullOrEmpty(vista.Instancia))throw new ArgumentException("Consulte primero el servicio.");
     var id=Guid.NewGuid().ToString("D");
-    var respuesta=await fuente.Consultar("PrepareMutation",new(){["mutationRequestId"]=id,["kind"]=tipo,["expectedEpoch"]=string.IsNullOrEmpty(vista.Epoca)?null:vista.Epoca,["expectedRevision"]=string.IsNullOrEmpty(vista.Revision)?null:vista.Revision,["body"]=cuerpo},cancelar);
+    var respuesta=await fuente.Consultar("PrepareMutation",new Dictionary<string,object?>{["mutationRequestId"]=id,["kind"]=tipo,["expectedEpoch"]=string.IsNullOrEmpty(vista.Epoca)?null:vista.Epoca,["expectedRevision"]=string.IsNullOrEmpty(vista.Revision)?null:vista.Revision,["body"]=cuerpo},cancelar);
     ExigirCorrecta(respuesta);
     if(!Equals(respuesta["serviceInstanceId"],vista.Instancia))throw new ErrorConsultaWpf("revision_conflictiva","El servicio se reinició. Recargue y revise los cambios de nuevo.");
     var preparada=new PreparacionWpf((Dictionary<string,object?>)respuesta["data"]!);
@@ -80,7 +80,7 @@ internal async Task<PreparacionWpf>Preparar(VistaWpf vista,string tipo,Dictionar
     return preparada;
 }
 internal async Task Cancelar(PreparacionWpf preparada){
-    try{await fuente.Consultar("CancelMutation",new(){["ticket"]=preparada.Ticket},CancellationToken.None);}catch(Exception error)when(EsFalloTransporte(error)){}
+    try{await fuente.Consultar("CancelMutation",new Dictionary<string,object?>{["ticket"]=preparada.Ticket},CancellationToken.None);}catch(Exception error)when(EsFalloTransporte(error)){}
 }
 internal async Task<ResultadoMutacionWpf>Ejecutar(PreparacionWpf preparada){
     if(!preparada.ReservarLanzamiento())return await Reconciliar(preparada.Identificador);
@@ -96,7 +96,7 @@ internal async Task<ResultadoMutacionWpf>Ejecutar(PreparacionWpf preparada){
 }
 internal async Task<ResultadoMutacionWpf>Reconciliar(string identificador){
     try{
-        var operacion=await fuente.Consultar("GetOperationResult",new(){["mutationRequestId"]=identificador},CancellationToken.None);
+        var operacion=await fuente.Consultar("GetOperationResult",new Dictionary<string,object?>{["mutationRequestId"]=identificador},CancellationToken.None);
         var tipo=(string)operacion["result"]!;
         var error=operacion["error"]as Dictionary<string,object?>;
         var codigo=error==null?tipo:ConsultorWpf.Texto(error,"code");

@@ -15,7 +15,7 @@ internal sealed class PreferenciasWpf
 
     internal PreferenciasWpf(bool inicioAutomatico = false, bool notificaciones = true, string tema = "sistema")
     {
-        if (tema != "sistema" && tema != "claro" && tema != "oscuro")
+        if (tema != "sistema" && tema != "claro" && tema != "oscuro" && tema != "contraste")
         {
             throw new ArgumentException("Tema no reconocido.");
         }
@@ -78,7 +78,7 @@ internal sealed class ArchivoPreferenciasWpf
         }
     }
 
-    private static bool EsTema(string tema) => tema == "sistema" || tema == "claro" || tema == "oscuro";
+    private static bool EsTema(string tema) => tema == "sistema" || tema == "claro" || tema == "oscuro" || tema == "contraste";
 
     internal void Guardar(PreferenciasWpf preferencias)
     {

@@ -16,7 +16,8 @@ internal static class PaletaPanelWpf
             ["PanelAcentoBrush"] = oscuro ? "#91BDFF" : "#155DC0", ["PanelRamBrush"] = oscuro ? "#C7A5FF" : "#7841B8",
             ["PanelAcentoSuaveBrush"] = oscuro ? "#283E5B" : "#EAF2FF", ["PanelNavegacionHoverBrush"] = oscuro ? "#25364C" : "#D9E6FA",
             ["PanelSeleccionBrush"] = oscuro ? "#235DA9" : "#165FC6", ["PanelTextoSeleccionBrush"] = "#FFFFFF",
-            ["FondoEstadoCorrectoBrush"] = oscuro ? "#173D2B" : "#E5F5E9", ["FondoEstadoAdvertenciaBrush"] = oscuro ? "#473717" : "#FFF4CE", ["FondoEstadoErrorBrush"] = oscuro ? "#49262C" : "#FFF0F0"
+            ["FondoEstadoCorrectoBrush"] = oscuro ? "#173D2B" : "#E5F5E9", ["FondoEstadoAdvertenciaBrush"] = oscuro ? "#473717" : "#FFF4CE", ["FondoEstadoErrorBrush"] = oscuro ? "#49262C" : "#FFF0F0",
+            ["TextoEstadoCorrectoBrush"] = oscuro ? "#9FE0B5" : "#0E5A2B", ["TextoEstadoAdvertenciaBrush"] = oscuro ? "#F5D78E" : "#6B4A00"
         };
         // Con alto contraste, pedido por el tema o activo en Windows, se usan los pinceles del sistema.
         var altoContraste = tema == ApplicationTheme.HighContrast || System.Windows.SystemParameters.HighContrast;
