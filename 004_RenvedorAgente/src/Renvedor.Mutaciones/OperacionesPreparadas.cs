@@ -312,7 +312,7 @@ namespace Renvedor.Mutaciones
             AccionesSdk adaptador = accionesSdk;
             if (cambio.Registro.DetalleSdkJson != null)
             { return adaptador != null ? adaptador.ProyectarResultado(cambio) : new RespuestaOperacion("unavailable", null, "resultado_indeterminado", "Consulte el estado del SDK antes de preparar otra orden."); }
-            string estado = cambio.Resultado == ResultadoOperacion.CommittedWithIssue ? "committed_with_issue" : cambio.Resultado == ResultadoOperacion.Failed ? "failed" : "ok";
+            string estado = cambio.Resultado == ResultadoOperacion.ConfirmadoConIncidencia ? "committed_with_issue" : cambio.Resultado == ResultadoOperacion.Fallido ? "failed" : "ok";
             return new RespuestaOperacion(estado, new Dictionary<string, object> { { "configEpoch", cambio.Epoca.ToString("D") }, { "configRevision", cambio.Revision }, { "repeated", cambio.Repetida } }, cambio.Codigo, cambio.Codigo == null ? null : estado == "failed" ? "No se aplicaron los cambios solicitados; se conserva la configuración anterior." : "La configuración está confirmada; hay una incidencia operativa posterior.", cambio.Epoca.ToString("D"), cambio.Revision);
         }
 

@@ -44,10 +44,10 @@ namespace Renvedor.Mutaciones
             {
                 observar?.Invoke(EtapaAccionSdk.MarcaConfirmada);
                 observar?.Invoke(EtapaAccionSdk.AntesDeEfecto); efectoIniciado=true;
-                if(solicitud.Tipo=="RetryAuthentication") datos=new {outcome=propietario.ReintentarAutenticacion(),nextAttemptDelayMs=false};
-                else if(solicitud.Tipo=="RetryDelivery") datos=new {outcome=propietario.ReintentarEntrega(),nextAttemptDelayMs=false};
+                if(solicitud.Tipo=="RetryAuthentication") datos=new {orden_aceptada=propietario.ReintentarAutenticacion(),nextAttemptDelayMs=false};
+                else if(solicitud.Tipo=="RetryDelivery") datos=new {orden_aceptada=propietario.ReintentarEntrega(),nextAttemptDelayMs=false};
                 else if(solicitud.Tipo=="RestartSdk") { string clave=null; try { clave=obtenerSecreto(); await propietario.ReiniciarClienteAsincrono(clave).ConfigureAwait(false);} finally { clave=null; } datos=new {authenticationRetryStarted=true,deliveryRetryStarted=true,nextAttemptDelayMs=false}; }
-                else { var vistas=new List<object>(); foreach(var uuid in solicitud.Ids) try { observar?.Invoke(EtapaAccionSdk.AntesDeEliminar); var eliminado=propietario.DescartarRechazado(uuid); observar?.Invoke(EtapaAccionSdk.DespuesDeEliminar); vistas.Add(new {id=uuid,result=eliminado?"eliminado":"ausente"}); } catch (Exception) { vistas.Add(new {id=uuid,result="indeterminado"}); codigo="descarte_parcial"; resultado="committed_with_issue"; } datos=new {results=vistas.ToArray(),cleanExitDurabilityConfirmed=false}; }
+                else { var vistas=new List<object>(); foreach(var uuid in solicitud.Ids) try { observar?.Invoke(EtapaAccionSdk.AntesDeEliminar); var eliminado=propietario.DescartarRechazado(uuid); observar?.Invoke(EtapaAccionSdk.DespuesDeEliminar); vistas.Add(new {id=uuid,resultado=eliminado?"eliminado":"ausente"}); } catch (Exception) { vistas.Add(new {id=uuid,resultado="indeterminado"}); codigo="descarte_parcial"; resultado="committed_with_issue"; } datos=new {resultados=vistas.ToArray(),cleanExitDurabilityConfirmed=false}; }
                 observar?.Invoke(EtapaAccionSdk.DespuesDeEfecto);
                 observar?.Invoke(EtapaAccionSdk.AntesDeResultado);
             }
