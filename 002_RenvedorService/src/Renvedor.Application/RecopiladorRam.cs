@@ -111,7 +111,7 @@ internal sealed class RecopiladorRam
             {
                 contexto.Remove("usada_media_bytes");
             }
-            if (evaluacion.Tipo == TipoEvaluacionVentana.Error)
+            if (evaluacion.Tipo == TipoEvaluacionVentana.Fallo)
             {
                 Fallar(evaluacion.Causa!, "El intervalo RAM no es utilizable.", cambios: cambios, reiniciar: false);
                 return;
@@ -212,7 +212,7 @@ internal sealed class RecopiladorRam
     void MantenerFallo(IEnumerable<CambioContexto>? cambios)
     {
         actor.Observar(identidad, new LecturaObservable(
-            TipoEvaluacionVentana.Error,
+            TipoEvaluacionVentana.Fallo,
             InstanteMedicion.Tomar(reloj),
             null,
             null,

@@ -54,7 +54,7 @@ internal sealed class RecopiladorActividad : IDisposable
                 recursos[a.NombreOriginal].Estado != "ausente" &&
                 recursos[a.NombreOriginal].Estado != "desconocido" &&
                 recursos[a.NombreOriginal].Estado != "identidad_conflictiva")
-            .Select(a => a.NombreOriginal);
+            .Select(a => a.Identidad.Tag);
         fuente.IniciarCiclo(seleccionadas, firmaInventario != firmaRegistro);
         firmaInventario = firmaRegistro;
         foreach (var ajuste in ajustes)
@@ -205,14 +205,14 @@ internal sealed class RecopiladorActividad : IDisposable
                 string? nota = cambioReferencia
                     ? "El medio o su contador Windows ha cambiado; comienza una nueva ventana de actividad."
                     : null;
-                if (evaluacion.Tipo == TipoEvaluacionVentana.Excluida)
+                if (evaluacion.Tipo == TipoEvaluacionVentana.Fallo)
                 {
                     Fallar(estado, evaluacion.Causa!, "El intervalo de actividad no es utilizable.",
                         cambios, invalidar: false);
                 }
-                else if (evaluacion.Tipo != TipoEvaluacionVentana.Pendiente)
+                else if (evaluacion.Tipo != TipoEvaluacionVentana.Ninguna)
                 {
-                    if (evaluacion.Tipo == TipoEvaluacionVentana.Medida)
+                    if (evaluacion.Tipo == TipoEvaluacionVentana.Completa)
                     {
                         estado.Error = null;
                         estado.Estado = "valida";
@@ -264,7 +264,7 @@ internal sealed class RecopiladorActividad : IDisposable
     private void MantenerFallo(EstadoActividad estado, IEnumerable<CambioContexto>? cambios)
     {
         actor.Observar(estado.Identidad, new LecturaObservable(
-            TipoEvaluacionVentana.Excluida,
+            TipoEvaluacionVentana.Fallo,
             InstanteMedicion.Tomar(reloj),
             null,
             null,

@@ -113,12 +113,12 @@ internal sealed class RecopiladorCpu : IDisposable
                 var evaluacion = ventana.Observar(
                     new MuestraVentana<MuestraCpu>(candidata, candidata.Instante, "cpu_global", firma),
                     cambioTopologia);
-                if (evaluacion.Tipo == TipoEvaluacionVentana.Excluida)
+                if (evaluacion.Tipo == TipoEvaluacionVentana.Fallo)
                 {
                     Fallar(evaluacion.Causa!, "El intervalo CPU no es utilizable.", null, cambios, reiniciar: false);
                     return;
                 }
-                if (evaluacion.Tipo == TipoEvaluacionVentana.Medida)
+                if (evaluacion.Tipo == TipoEvaluacionVentana.Completa)
                 {
                     error = null;
                     estado = "valida";
@@ -130,7 +130,7 @@ internal sealed class RecopiladorCpu : IDisposable
                 {
                     MantenerFallo(cambios);
                 }
-                else if (evaluacion.Tipo != TipoEvaluacionVentana.Pendiente)
+                else if (evaluacion.Tipo != TipoEvaluacionVentana.Ninguna)
                 {
                     estado = evaluacion.Tipo == TipoEvaluacionVentana.Parcial ? "parcial" : "inicializando";
                     actor.Observar(identidad, LecturaObservable.DesdeVentana(evaluacion, candidata.Instante,
@@ -212,7 +212,7 @@ internal sealed class RecopiladorCpu : IDisposable
     private void MantenerFallo(IEnumerable<CambioContexto>? cambios)
     {
         actor.Observar(identidad, new LecturaObservable(
-            TipoEvaluacionVentana.Excluida,
+            TipoEvaluacionVentana.Fallo,
             InstanteMedicion.Tomar(reloj),
             null,
             null,

@@ -39,6 +39,86 @@ namespace Renvedor.Servicio
         }
     }
 
+    internal interface IFuenteCpu : IDisposable
+    {
+        TopologiaCpu LeerTopologia();
+        MuestraCpu Capturar();
+        CalculoIntervalo Calcular(MuestraCpu anterior, MuestraCpu actual);
+    }
+
+    internal struct MuestraCpu
+    {
+        internal NativasCpu.Muestra Datos;
+        internal uint Tipo;
+        internal Guid Consulta;
+        internal InstanteMedicion Instante;
+    }
+
+    internal interface IFuenteActividad : IDisposable
+    {
+        string VersionTopologia { get; }
+        void IniciarCiclo(IEnumerable<string> unidades, bool forzar);
+        AsociacionActividad Resolver(string unidad);
+        MuestraActividad Capturar(uint disco);
+        CalculoIntervalo Calcular(MuestraActividad anterior, MuestraActividad actual);
+    }
+
+    internal struct MuestraActividad
+    {
+        internal ContadorActividad.Muestra Datos;
+        internal uint Tipo;
+        internal uint Disco;
+        internal Guid Consulta;
+        internal InstanteMedicion Instante;
+    }
+
+    internal interface IFuenteRed
+    {
+        void IniciarCiclo();
+        MuestraNic Leer(string identidadNativa);
+    }
+
+    internal struct MuestraNic
+    {
+        internal NativasRed.Fila Datos;
+        internal InstanteMedicion Instante;
+    }
+
+    internal interface IFuenteRam
+    {
+        MuestraVentana<LecturaRam> Capturar();
+    }
+
+    internal sealed class ErrorFuenteRam : Exception
+    {
+        internal string Codigo { get; }
+        internal long? CodigoWindows { get; }
+
+        internal ErrorFuenteRam(string codigo, string detalle, long? codigoWindows = null) : base(detalle)
+        {
+            Codigo = codigo;
+            CodigoWindows = codigoWindows;
+        }
+    }
+
+    /// <summary>Capacidad total y bytes libres del volumen de una unidad; falla con Win32Exception.</summary>
+    internal interface IFuenteEspacio
+    {
+        (ulong Total, ulong Libre) Leer(string unidad);
+    }
+
+    internal interface IOrigenDescubrimiento
+    {
+        IReadOnlyList<RecursoDescubierto> LeerUnidades();
+        IReadOnlyList<RecursoDescubierto> LeerNics();
+    }
+
+    /// <summary>Identidades nativas de NIC conocidas que siguen presentes pero sin GUID legible.</summary>
+    internal interface IIncidenciasDescubrimiento
+    {
+        IReadOnlyList<string> NicsSinIdentidad { get; }
+    }
+
     internal sealed class RecursoDescubierto
     {
         internal TipoRecursoSenal Tipo { get; }
@@ -54,14 +134,14 @@ namespace Renvedor.Servicio
             Dictionary<string, object> contexto,
             string codigo = null)
         {
-            if (tipo == TipoRecursoSenal.Ninguno ||
+            if (tipo == TipoRecursoSenal.Global ||
                 identidadNativa == null ||
                 identidadNativa.Length > 1024)
             {
                 throw new ArgumentException("Recurso de inventario inválido.");
             }
             Tipo = tipo;
-            Nombre = tipo == TipoRecursoSenal.UnidadLogica
+            Nombre = tipo == TipoRecursoSenal.Unidad
                 ? TextoContractual.NormalizarUnidad(nombre)
                 : TextoContractual.NormalizarAliasNic(nombre);
             IdentidadNativa = identidadNativa;
