@@ -236,7 +236,7 @@ namespace Renvedor.Servicio
             FotografiaDireccionesDdns fotografia = consultarFuente == null ? null : consultarFuente();
             SeleccionDireccionDdns eleccion = SelectorDireccionesDdns.Elegir(
                 fotografia, politica.Fuente, reloj.TiempoMonotonico);
-            DireccionElegibleDdns direccion = eleccion.Direccion;
+            DireccionDdns direccion = eleccion.Direccion;
             if (direccion == null)
             {
                 espera = (consultarErrorFuente == null ? null : consultarErrorFuente()) ?? eleccion.Codigo;

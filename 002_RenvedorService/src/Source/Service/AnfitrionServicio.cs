@@ -147,7 +147,7 @@ namespace Renvedor.Servicio
             salud = new SaludServicio(
                 instancia,
                 Renvedor.Contratos.EstadoFuncional.Degradado,
-                Renvedor.Contratos.EstadoConexion.Disponible,
+                Renvedor.Contratos.EstadoConexion.Detenido,
                 Renvedor.Contratos.EstadoEntrega.Disponible,
                 "cargando_configuracion", null, null, null, false, false);
         }
@@ -326,7 +326,7 @@ namespace Renvedor.Servicio
                     salud = new SaludServicio(instancia,
                         PrioridadSalud.Calcular(true, falloDiagnostico != null, habilitados,
                             0, null),
-                        Renvedor.Contratos.EstadoConexion.Disponible,
+                        Renvedor.Contratos.EstadoConexion.Detenido,
                         Renvedor.Contratos.EstadoEntrega.Disponible,
                         null, falloDiagnostico, persistida.Epoca, persistida.RevisionTexto,
                         true, salud.Deteniendo);
@@ -342,8 +342,8 @@ namespace Renvedor.Servicio
                 var sqlite = error?.InnerException as Microsoft.Data.Sqlite.SqliteException;
                 lock (puerta)
                     salud = new SaludServicio(instancia,
-                        Renvedor.Contratos.EstadoFuncional.Fallido,
-                        Renvedor.Contratos.EstadoConexion.Desconectado,
+                        Renvedor.Contratos.EstadoFuncional.Degradado,
+                        Renvedor.Contratos.EstadoConexion.SinConfigurar,
                         Renvedor.Contratos.EstadoEntrega.Disponible,
                         codigo, falloDiagnostico, persistida?.Epoca,
                         persistida?.RevisionTexto, true, salud.Deteniendo,
@@ -457,8 +457,8 @@ namespace Renvedor.Servicio
                     PrioridadSalud.Calcular(
                         configurada, falloDiagnostico != null, habilitados, 0, null),
                     configurada
-                        ? Renvedor.Contratos.EstadoConexion.Disponible
-                        : Renvedor.Contratos.EstadoConexion.Desconectado,
+                        ? Renvedor.Contratos.EstadoConexion.Detenido
+                        : Renvedor.Contratos.EstadoConexion.SinConfigurar,
                     Renvedor.Contratos.EstadoEntrega.Disponible,
                     configurada ? null : "configuracion_invalida", falloDiagnostico,
                     actual.Epoca, actual.RevisionTexto, true, false);
@@ -582,9 +582,9 @@ namespace Renvedor.Servicio
             var incidenciasSalud = IncidenciasSalud.Inventario(configuracion, inventario);
             VistaDdnsConsulta vistaDdns = ConsultarVistaDdns(configuracion);
             var camposDdns = (Dictionary<string, object>)vistaDdns.Estado();
-            foreach (string codigoDdns in (IEnumerable<string>)camposDdns["errores"])
+            foreach (string codigoDdns in (System.Collections.IEnumerable)camposDdns["errores"])
                 incidenciasSalud.Fallar(codigoDdns);
-            foreach (string codigoDdns in (IEnumerable<string>)camposDdns["advertencias"])
+            foreach (string codigoDdns in (System.Collections.IEnumerable)camposDdns["advertencias"])
                 incidenciasSalud.Advertir(codigoDdns);
             incidenciasSalud.Incorporar(saludPaquete.Incidencias);
             incidenciasSalud.Fallar(codigoInventario);
@@ -741,7 +741,7 @@ namespace Renvedor.Servicio
                     fila.Add("ultima_observacion_admitida", null);
                     fila.Add("entrega_pendiente", null);
                     var tipoEspera = CatalogoBasico.Obtener(ajuste.Identidad.Clave).TipoRecurso;
-                    if (tipoEspera != TipoRecursoSenal.Desconocido && inventario != null && inventario.Recursos.TryGetValue(VistaInventario.Clave(tipoEspera, ajuste.NombreOriginal), out var recursoEspera))
+                    if (tipoEspera != TipoRecursoSenal.Global && inventario != null && inventario.Recursos.TryGetValue(VistaInventario.Clave(tipoEspera, ajuste.NombreOriginal), out var recursoEspera))
                     {
                         if (ajuste.Configuracion.Habilitada)
                         {
@@ -1200,12 +1200,12 @@ namespace Renvedor.Servicio
                         == Renvedor.Contratos.EstadoConexion.Reintentando
                     || (incidenciasSdk[0]
                         && estado.Conexion
-                        != Renvedor.Contratos.EstadoConexion.Conectada);
+                        != Renvedor.Contratos.EstadoConexion.Conectado);
                 PublicarTransicionSdk(0, reintento,
                     CodigoEvento.ConexionReintentando);
                 PublicarTransicionSdk(1,
                     estado.Conexion
-                        == Renvedor.Contratos.EstadoConexion.Desautenticada,
+                        == Renvedor.Contratos.EstadoConexion.AutenticacionSuspendida,
                     CodigoEvento.AutenticacionSuspendida);
                 PublicarTransicionSdk(2, estado.FalloControl,
                     CodigoEvento.FalloControlSdk);
@@ -1765,14 +1765,14 @@ namespace Renvedor.Servicio
                                     senal.Categoria, senal.Clave + "_aceptada_en", fecha, fecha,
                                     new TelemetryObservationOptions
                                     {
-                                        Tag = senal.Tag, Origin = TelemetryOrigin.Service,
+                                        Tag = senal.Tag, Origin = TelemetryOrigin.Direct,
                                         MetadataJson = "{\"entrega_renvedor\":\""
                                             + trabajo.Id.ToString("D") + "\"}"
                                     });
-                            var resultado = propietario.Admitir(observacion, SignalPriority.Standard);
-                            codigoEntregaExterna = resultado.Tipo == TipoAdmision.Aceptada
+                            var resultado = propietario.Admitir(observacion, SignalPriority.Normal);
+                            codigoEntregaExterna = resultado.Tipo == TipoAdmision.Admitida
                                 ? null : resultado.Codigo;
-                            return resultado.Tipo == TipoAdmision.Aceptada;
+                            return resultado.Tipo == TipoAdmision.Admitida;
                         });
                         Interlocked.Exchange(ref pendientesEntregaExterna,
                             actual.PendientesExternas());

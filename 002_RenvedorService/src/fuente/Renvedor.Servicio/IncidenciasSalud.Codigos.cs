@@ -49,9 +49,9 @@ namespace Renvedor.Servicio
         // en los demás tipos una topología no soportada.
         internal static bool EsAdvertencia(TipoRecursoSenal tipo, string codigo)
         {
-            if (tipo == TipoRecursoSenal.Desconocido) return false;
+            if (tipo == TipoRecursoSenal.Global) return false;
             if (codigo == "recurso_ausente" || codigo == "medio_no_listo") return true;
-            if (tipo == TipoRecursoSenal.Adaptador)
+            if (tipo == TipoRecursoSenal.Nic)
                 return codigo == "enlace_desconectado" || codigo == "interfaz_desconectada" || codigo == "capacidad_desconocida";
             return codigo == "topologia_no_soportada";
         }
@@ -67,7 +67,7 @@ namespace Renvedor.Servicio
                 {
                     if (!ajuste.Configuracion.Habilitada) continue;
                     var tipo = CatalogoBasico.Obtener(ajuste.Identidad.Clave).TipoRecurso;
-                    if (tipo == TipoRecursoSenal.Desconocido) continue;
+                    if (tipo == TipoRecursoSenal.Global) continue;
                     habilitados.Add(tipo);
                     RecursoInventariado r;
                     if (!inventario.Recursos.TryGetValue(VistaInventario.Clave(tipo, ajuste.NombreOriginal), out r)) continue;
@@ -85,8 +85,8 @@ namespace Renvedor.Servicio
             {
                 if (codigo == null || codigo == "identidad_conflictiva") continue;
                 if (codigo == "identidad_nic_no_disponible") { salida.Advertir(codigo); continue; }
-                if ((codigo == "descubrimiento_unidades_fallido" && !habilitados.Contains(TipoRecursoSenal.Almacenamiento))
-                    || (codigo == "descubrimiento_nics_fallido" && !habilitados.Contains(TipoRecursoSenal.Adaptador))) { salida.Advertir(codigo); continue; }
+                if ((codigo == "descubrimiento_unidades_fallido" && !habilitados.Contains(TipoRecursoSenal.Unidad))
+                    || (codigo == "descubrimiento_nics_fallido" && !habilitados.Contains(TipoRecursoSenal.Nic))) { salida.Advertir(codigo); continue; }
                 salida.Fallar(codigo);
             }
             return salida;

@@ -238,7 +238,7 @@ internal sealed class GestorDestinos : IPlanificadorDestinos, IIntervencionCambi
         if (propietario is null ||
             !propietario.ConsultarSalud().Abierto ||
             propietario.ConsultarEstadoSdk().Conexion !=
-                Renvedor.Contratos.EstadoConexion.ConexionInvalida)
+                Renvedor.Contratos.EstadoConexion.Detenido)
             return;
         Task inicio;
         try
