@@ -22,7 +22,7 @@ namespace Renvedor.Servicio
         private readonly BuzonEnergia buzon;
         private readonly Action avisarDescubrimiento;
         private readonly Action<HechoEnergiaS0> observar;
-        private readonly EventLogWatcher vigilante;
+        private readonly IDisposable vigilante;
         private string codigo;
         private int? codigoNativo;
         private long recibidos;
@@ -36,9 +36,10 @@ namespace Renvedor.Servicio
             this.avisarDescubrimiento = avisarDescubrimiento; this.observar = observar;
             try
             {
-                vigilante = new EventLogWatcher(new EventLogQuery("System", PathType.LogName, Consulta));
-                vigilante.EventRecordWritten += Recibir;
-                vigilante.Enabled = true;
+                var observador = new EventLogWatcher(new EventLogQuery("System", PathType.LogName, Consulta));
+                vigilante = observador;
+                observador.EventRecordWritten += Recibir;
+                observador.Enabled = true;
             }
             catch (Exception error)
             {
