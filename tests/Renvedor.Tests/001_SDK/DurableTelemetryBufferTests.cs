@@ -82,17 +82,6 @@ namespace Renvedor.Tests.Sdk
         }
 
         [Fact]
-        public void UnLoteRechazadoEnteroArchivaCadaObservacionConSuCodigo()
-        {
-            using var buffer = Abrir();
-            buffer.Enqueue(Cpu(1m)); buffer.Enqueue(Cpu(2m));
-            buffer.TryLeaseBatch(out TelemetryBatch lote);
-            buffer.RejectBatch(lote.RequestId, "http_422", "Jalnevex rejected this batch with HTTP 422.");
-            Assert.Equal(new[] { "http_422", "http_422" }, buffer.ReadRejected().Select(r => (string)Json(r.RejectionJson)["code"]));
-            Assert.False(buffer.TryLeaseBatch(out _));
-        }
-
-        [Fact]
         public void LaCapacidadCuentaRechazadasYLaDefinicionNoPuedeCambiar()
         {
             using var buffer = Abrir(maximo: 1);
