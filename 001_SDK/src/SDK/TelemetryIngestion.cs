@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Web.Script.Serialization;
 
 namespace Jalnevex.SDK
@@ -50,8 +49,7 @@ namespace Jalnevex.SDK
                     errors.Add(new TelemetryObservationError(error));
                 }
             }
-            if (errors.Count != result.Rejected || errors.Select(e => e.Index).Distinct().Count() != errors.Count)
-                throw StateJson.Invalid("errores");
+            if (errors.Count != result.Rejected) throw StateJson.Invalid("errores");
             result.Errors = errors.AsReadOnly();
             return result;
         }
