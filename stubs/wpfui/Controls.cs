@@ -9,11 +9,11 @@ using System.Windows.Markup;
 
 namespace Wpf.Ui.Controls
 {
-    public enum WindowBackdropType { None, Auto, Mica, Acrylic, Tabbed }
+    public enum WindowBackdropType { None, Mica }
 
-    public enum ControlAppearance { Primary, Secondary, Info, Dark, Light, Danger, Success, Caution, Transparent }
+    public enum ControlAppearance { Primary, Secondary }
 
-    public enum SymbolRegular { Empty, Info24, Warning24, ErrorCircle24, CheckmarkCircle24, WavesExclamation24 }
+    public enum SymbolRegular { Info24, Warning24, ErrorCircle24, CheckmarkCircle24, WavesExclamation24 }
 
     public class FluentWindow : Window
     {
