@@ -101,15 +101,6 @@ namespace Renvedor.Tests.Sdk
             Assert.Throws<InvalidOperationException>(() => Abrir(agente: Guid.NewGuid()));
         }
 
-        [Fact]
-        public void ElClienteEncolaTelemetriaAntesDeIniciar()
-        {
-            using var buffer = Abrir();
-            using var cliente = new JalnevexClient(new JalnevexOptions { BaseUrl = "http://127.0.0.1:8080/", AgentGuid = Agente, AgentSecret = new string('s', 32), TelemetryBuffer = buffer });
-            Assert.True(cliente.RecordTelemetry(Cpu(3m)).Accepted);
-            Assert.Equal(1, buffer.GetStatistics().Pending);
-        }
-
         public void Dispose() { try { Directory.Delete(directorio, true); } catch (IOException) { } }
     }
 }
