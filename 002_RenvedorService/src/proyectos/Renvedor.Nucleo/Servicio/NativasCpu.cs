@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 
@@ -25,20 +24,10 @@ internal static class NativasCpu
     internal struct Resultado { [FieldOffset(0)] internal uint Estado; [FieldOffset(8)] internal double Valor; }
 }
 
-/// <summary>Núcleos físicos y procesadores lógicos activos por grupo de procesadores de Windows.</summary>
-internal sealed class TopologiaCpu
+/// <summary>Lectura de los núcleos físicos y procesadores lógicos activos por grupo de procesadores de Windows (los datos, en TopologiaCpu.cs).</summary>
+internal sealed partial class TopologiaCpu
 {
     private const int RelacionNucleo = 0, RelacionGrupo = 4, ErrorBufferInsuficiente = 122;
-    internal uint CoresFisicos { get; }
-    internal uint ProcesadoresLogicos { get; }
-    internal IReadOnlyList<uint> ProcesadoresPorGrupo { get; }
-
-    internal TopologiaCpu(uint cores, uint[] grupos)
-    {
-        CoresFisicos = cores;
-        ProcesadoresPorGrupo = Array.AsReadOnly(grupos);
-        foreach (uint grupo in grupos) ProcesadoresLogicos += grupo;
-    }
 
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool GetLogicalProcessorInformationEx(int relacion, IntPtr buffer, ref uint longitud);

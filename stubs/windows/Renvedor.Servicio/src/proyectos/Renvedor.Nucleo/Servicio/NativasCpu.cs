@@ -98,20 +98,9 @@ internal static class NativasCpu
     internal struct Resultado { [FieldOffset(0)] internal uint Estado; [FieldOffset(8)] internal double Valor; }
 }
 
-/// <summary>Núcleos físicos y procesadores lógicos activos, en grupos de 64 como los de Windows.</summary>
-internal sealed class TopologiaCpu
+/// <summary>Lectura de los núcleos físicos y procesadores lógicos activos, en grupos de 64 como los de Windows (los datos, en TopologiaCpu.cs).</summary>
+internal sealed partial class TopologiaCpu
 {
-    internal uint CoresFisicos { get; }
-    internal uint ProcesadoresLogicos { get; }
-    internal IReadOnlyList<uint> ProcesadoresPorGrupo { get; }
-
-    internal TopologiaCpu(uint cores, uint[] grupos)
-    {
-        CoresFisicos = cores;
-        ProcesadoresPorGrupo = Array.AsReadOnly(grupos);
-        foreach (uint grupo in grupos) ProcesadoresLogicos += grupo;
-    }
-
     /// <summary>Lee la topología; Win32Exception si Linux no la ofrece, InvalidOperationException si es incoherente.</summary>
     internal static TopologiaCpu Leer()
     {
