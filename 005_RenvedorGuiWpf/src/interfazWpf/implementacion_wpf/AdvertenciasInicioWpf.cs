@@ -50,7 +50,7 @@ internal sealed class AdvertenciasInicioWpf
         var resumen = codigos.Length == 0 ? "No se han comunicado advertencias locales."
             : codigos.Length == 1 ? "1 advertencia local comunicada." : codigos.Length + " advertencias locales comunicadas.";
         if (recursos.Length > 0) resumen += " Recursos con motivos actuales: " + recursos.Length + ".";
-        return new(resumen, Equals(salud.ContainsKey("truncated") ? salud["truncated"] : null, true) ? Limite + " Resumen acotado por el servicio." : Limite, grupos, recursos);
+        return new(resumen, Limite, grupos, recursos);
     }
 
     private static string Origen(string codigo) => codigo switch
