@@ -1,7 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
-using System.Text;
-using Renvedor.Comunicacion;
 using Renvedor.Contratos;
 using Renvedor.Medicion;
 using Renvedor.Persistencia;
@@ -264,27 +262,11 @@ internal sealed class RecopiladorRed
         var nueva = new Dictionary<IdentidadSenal, IReadOnlyDictionary<string, object?>>();
         foreach (var estado in estados.Values)
         {
-            var pendientes = actor.Consultar(estado.Identidad);
-            nueva.Add(estado.Identidad, new ReadOnlyDictionary<string, object?>(new Dictionary<string, object?>
-            {
-                ["completa_observada"] = estado.CompletaObservada,
-                ["estado"] = estado.Estado,
-                ["error_activo"] = estado.Error,
-                ["ultimo_error"] = estado.UltimoError,
-                ["publicacion_red"] = actor.ConsultarPublicacionRed(estado.Identidad),
-                ["motivo_espera_publicacion"] = actor.ConsultarEsperaPublicacion(estado.Identidad),
-                ["ultima_observacion_admitida"] = pendientes.UltimaAdmitida is null
-                    ? null
-                    : JsonEstricto.Leer(Encoding.UTF8.GetBytes(pendientes.UltimaAdmitida.Payload)),
-                ["entrega_pendiente"] = new Dictionary<string, object?>
-                {
-                    ["especiales"] = pendientes.Especiales,
-                    ["ordinaria"] = pendientes.Ordinaria,
-                    ["codigo"] = pendientes.UltimoCodigo,
-                    ["conflicto"] = pendientes.BloqueadaPorConflicto,
-                    ["auditoria"] = pendientes.CodigoAuditoria,
-                },
-            }));
+            var fila = VistaRecopilador.Fila(
+                actor, estado.Identidad, estado.CompletaObservada, estado.Estado, estado.Error, estado.UltimoError);
+            fila["publicacion_red"] = actor.ConsultarPublicacionRed(estado.Identidad);
+            fila["motivo_espera_publicacion"] = actor.ConsultarEsperaPublicacion(estado.Identidad);
+            nueva.Add(estado.Identidad, new ReadOnlyDictionary<string, object?>(fila));
         }
         vista = new ReadOnlyDictionary<IdentidadSenal, IReadOnlyDictionary<string, object?>>(nueva);
     }
