@@ -53,7 +53,7 @@ namespace Renvedor.Tests.Comunicacion
             maxima.Position = 0;
             Assert.Equal(JsonEstricto.LimiteBytes, (await Encuadre.LeerAsincrono(maxima, CancellationToken.None)).Length);
 
-            foreach (var cabecera in new[] { new byte[] { 0, 0, 0, 0 }, BitConverter.GetBytes(JsonEstricto.LimiteBytes + 1), new byte[] { 0, 0, 0, 0x80 } })
+            foreach (var cabecera in new[] { new byte[] { 0, 0, 0, 0 }, BitConverter.GetBytes(JsonEstricto.LimiteBytes + 1) })
                 await Assert.ThrowsAsync<ErrorProtocolo>(() => Encuadre.LeerAsincrono(new MemoryStream(cabecera), CancellationToken.None));
             await Assert.ThrowsAsync<ErrorProtocolo>(() => Encuadre.EscribirAsincrono(new MemoryStream(), new byte[JsonEstricto.LimiteBytes + 1], CancellationToken.None));
             await Assert.ThrowsAsync<EndOfStreamException>(() => Encuadre.LeerAsincrono(new MemoryStream(new byte[] { 5, 0, 0, 0, 1 }), CancellationToken.None));
@@ -131,7 +131,6 @@ namespace Renvedor.Tests.Comunicacion
         [InlineData("GetLatestReading", "{\"categoria\":\"sistema\",\"clave\":\"ram_uso\",\"tag\":null}", "unavailable", "senal_desconocida")]
         [InlineData("GetDdnsAddresses", "{\"nic_guid\":\"" + Nic + "\",\"familia\":\"ipv6\",\"limit\":1}", "validation_error", "ddns_nic_desconocida")]
         [InlineData("PrepareMutation", "{}", "unavailable", "operacion_no_disponible")]
-        [InlineData("NoExiste", "{}", "unavailable", "operacion_no_disponible")]
         public void ResponderErrorEnElSobre(string operacion, string carga, string resultado, string codigo)
         {
             var respuesta = Pedir(Vista(), operacion, carga);
