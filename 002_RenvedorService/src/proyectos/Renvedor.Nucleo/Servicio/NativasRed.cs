@@ -5,29 +5,14 @@ using System.Runtime.InteropServices;
 
 namespace Renvedor.Servicio;
 
-/// <summary>Filas de interfaz de IP Helper (MIB_IF_ROW2 de GetIfTable2/GetIfEntry2).</summary>
-internal static class NativasRed
+/// <summary>Filas de interfaz de IP Helper (MIB_IF_ROW2 de GetIfTable2/GetIfEntry2); la fila y la regla de NIC, en NativasRed.Fila.cs.</summary>
+internal static partial class NativasRed
 {
     private const int TamañoFila = 1352;
-
-    internal struct Fila
-    {
-        internal Guid Identificador;
-        internal ulong IdentificadorLocal;
-        internal string Alias;
-        internal uint Tipo;
-        internal byte Indicadores;
-        internal uint EstadoOperativo;
-        internal ulong VelocidadTransmision, VelocidadRecepcion;
-        internal ulong OctetosEntrada, OctetosSalida;
-    }
 
     [DllImport("iphlpapi.dll")] private static extern uint GetIfTable2(out IntPtr tabla);
     [DllImport("iphlpapi.dll")] private static extern uint GetIfEntry2(IntPtr fila);
     [DllImport("iphlpapi.dll")] private static extern void FreeMibTable(IntPtr tabla);
-
-    /// <summary>Interfaz física: HardwareInterface y no FilterInterface.</summary>
-    internal static bool EsNic(Fila fila) => (fila.Indicadores & 1) != 0 && (fila.Indicadores & 2) == 0;
 
     internal static IEnumerable<Fila> Inventariar()
     {

@@ -12,26 +12,11 @@ using System.Text;
 
 namespace Renvedor.Servicio;
 
-/// <summary>Filas de interfaz con la forma de MIB_IF_ROW2, leídas de /sys/class/net.</summary>
-internal static class NativasRed
+/// <summary>Filas de interfaz con la forma de MIB_IF_ROW2, leídas de /sys/class/net; la fila y la regla de NIC, en NativasRed.Fila.cs.</summary>
+internal static partial class NativasRed
 {
     private const string Raiz = "/sys/class/net";
     private static readonly string[] Estados = { "up", "down", "testing", "unknown", "dormant", "notpresent", "lowerlayerdown" };
-
-    internal struct Fila
-    {
-        internal Guid Identificador;
-        internal ulong IdentificadorLocal;
-        internal string Alias;
-        internal uint Tipo;
-        internal byte Indicadores;
-        internal uint EstadoOperativo;
-        internal ulong VelocidadTransmision, VelocidadRecepcion;
-        internal ulong OctetosEntrada, OctetosSalida;
-    }
-
-    /// <summary>Interfaz física: HardwareInterface y no FilterInterface.</summary>
-    internal static bool EsNic(Fila fila) => (fila.Indicadores & 1) != 0 && (fila.Indicadores & 2) == 0;
 
     internal static IEnumerable<Fila> Inventariar()
     {
