@@ -26,7 +26,7 @@ namespace Renvedor.Tests.Sdk
         private readonly List<IDisposable> recursos = new List<IDisposable>();
         private string BaseUrl => "http://127.0.0.1:" + puerto + "/";
 
-        private static int PuertoLibre()
+        internal static int PuertoLibre()
         {
             var escucha = new TcpListener(IPAddress.Loopback, 0);
             escucha.Start();

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Jalnevex.Nube;
@@ -31,8 +29,7 @@ namespace Renvedor.Tests.IntegracionSdk
             string ddns = Path.Combine(raiz, "ddns.json");
             File.WriteAllText(ddns, "[" + string.Join(",", Enumerable.Range(1, 101).Select(i =>
                 "{\"concesionId\":\"01900000-0000-7000-8000-" + i.ToString("x12") + "\",\"tipo\":\"A\",\"nombre\":\"h" + i + ".example.\",\"modos\":[\"observada\",\"declarada\"]}")) + "]");
-            var libre = new TcpListener(IPAddress.Loopback, 0); libre.Start();
-            int puerto = ((IPEndPoint)libre.LocalEndpoint).Port; libre.Stop();
+            int puerto = Sdk.ClienteJalnevexTests.PuertoLibre();
             nube = new NubeJalnevex(new OpcionesNube { Puerto = puerto, Agente = agente, Secreto = Secreto, ArchivoDdns = ddns }) { Salida = TextWriter.Synchronized(salida) };
             nube.Iniciar();
             propietario = new PropietarioSdk(raiz, Guid.NewGuid(), "http://127.0.0.1:" + puerto + "/", agente, Secreto, new RelojPrueba(), c => { });
