@@ -158,7 +158,7 @@ namespace Jalnevex.Nube
         private Dictionary<string, object> Login(Dictionary<string, object> datos)
         {
             Requeridos(datos, "guid", "secreto", "loginRequestId", "bootId", "timestampClienteUtc");
-            if (!Guid.TryParseExact(Texto(datos, "guid"), "D", out Guid guid) || guid != opciones.Agente || !Iguales(Texto(datos, "secreto"), opciones.Secreto))
+            if (!Guid.TryParseExact(Texto(datos, "guid"), "D", out Guid guid) || guid != opciones.Agente || Texto(datos, "secreto") != opciones.Secreto)
                 throw new Fallo(401, "credenciales_invalidas", "GUID o secreto de agente no válidos.");
             sesiones.Clear();
             var sesion = NuevaSesion(Texto(datos, "bootId"));
@@ -400,13 +400,5 @@ namespace Jalnevex.Nube
         }
 
         private static string Hora(DateTime utc) { return utc.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture); }
-
-        private static bool Iguales(string a, string b)
-        {
-            byte[] x = Encoding.UTF8.GetBytes(a ?? ""), y = Encoding.UTF8.GetBytes(b);
-            int diferencia = x.Length ^ y.Length;
-            for (int i = 0; i < Math.Min(x.Length, y.Length); i++) diferencia |= x[i] ^ y[i];
-            return diferencia == 0;
-        }
     }
 }
