@@ -13,7 +13,7 @@ namespace Wpf.Ui.Controls
 
     public enum ControlAppearance { Primary, Secondary }
 
-    public enum SymbolRegular { Info24, Warning24, ErrorCircle24, CheckmarkCircle24, WavesExclamation24 }
+    public enum SymbolRegular { Info24, Warning24, ErrorCircle24, CheckmarkCircle24, Gauge24 }
 
     public class FluentWindow : Window
     {
@@ -74,10 +74,6 @@ namespace Wpf.Ui.Controls
     }
 
     public class Card : System.Windows.Controls.ContentControl { }
-
-    public class CheckBox : System.Windows.Controls.CheckBox { }
-
-    public class ProgressBar : System.Windows.Controls.ProgressBar { }
 
     public class MessageBox : Window { }
 }

@@ -79,7 +79,7 @@ internal sealed class FilaCatalogoWpf : INotifyPropertyChanged
         var idFamilia = "senal\0" + categoria + "\0" + nombreFamilia;
         resultado.familia = new GrupoCatalogoWpf(idFamilia, nombreFamilia, SymbolRegular.Info24, true, false, true, 0, "");
         resultado.relevancia = medicion
-            ? new GrupoCatalogoWpf(idFamilia + "\0disponibilidad\0con", "Con medición disponible", SymbolRegular.WavesExclamation24, false, false, true, 0, "")
+            ? new GrupoCatalogoWpf(idFamilia + "\0disponibilidad\0con", "Con medición disponible", SymbolRegular.Gauge24, false, false, true, 0, "")
             : new GrupoCatalogoWpf(idFamilia + "\0disponibilidad\0otras", "Sin medición disponible", SymbolRegular.Info24, false, false, false, 1,
                 "Desactivadas, ausentes o sin lecturas utilizables.");
         resultado.recurso = new GrupoCatalogoWpf(idFamilia + "\0recurso\0" + tag, nombreRecurso, SymbolRegular.Info24, false, true, true, 0, "");

@@ -130,7 +130,7 @@ public partial class PaginaCatalogoWpf : UserControl
         var red = filas.Where(f => f.EsNicBasica).ToArray();
         if (red.Length == 0) return;
         const string baseId = "senal\0sistema\0Red\0disponibilidad\0";
-        var con = new GrupoCatalogoWpf(baseId + "con", "Con medición disponible", SymbolRegular.WavesExclamation24, false, false, true, 0, "");
+        var con = new GrupoCatalogoWpf(baseId + "con", "Con medición disponible", SymbolRegular.Gauge24, false, false, true, 0, "");
         var otras = new GrupoCatalogoWpf(baseId + "otras", "Otras interfaces", SymbolRegular.Info24, false, false, false, 1,
             "Desconectadas, ausentes, desactivadas o sin lecturas utilizables. Puedes desplegarlas para consultar y configurar sus señales.");
         foreach (var grupo in red.GroupBy(f => f.Recurso.Identidad, StringComparer.Ordinal))

@@ -9,8 +9,8 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using Wpf.Ui.Controls;
 using Binding = System.Windows.Data.Binding;
-using CheckBox = Wpf.Ui.Controls.CheckBox;
-using ProgressBar = Wpf.Ui.Controls.ProgressBar;
+using CheckBox = System.Windows.Controls.CheckBox;
+using ProgressBar = System.Windows.Controls.ProgressBar;
 using TextBox = Wpf.Ui.Controls.TextBox;
 
 namespace Renvedor.InterfazWpf;
