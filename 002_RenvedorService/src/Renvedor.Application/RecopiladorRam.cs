@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Renvedor.Comunicacion;
 using Renvedor.Contratos;
 using Renvedor.Medicion;
 using PersistenciaConfiguracion = Renvedor.Persistencia.ConfiguracionPersistida;
@@ -229,10 +230,27 @@ internal sealed class RecopiladorRam
         {
             return;
         }
+        var entrega = actor.Consultar(identidad);
         vista = new System.Collections.ObjectModel.ReadOnlyDictionary<IdentidadSenal, IReadOnlyDictionary<string, object?>>(new Dictionary<IdentidadSenal, IReadOnlyDictionary<string, object?>>
         {
-            [identidad] = new System.Collections.ObjectModel.ReadOnlyDictionary<string, object?>(VistaRecopilador.Fila(
-                actor, identidad, completaObservada, estado, error, ultimoError))
+            [identidad] = new System.Collections.ObjectModel.ReadOnlyDictionary<string, object?>(new Dictionary<string, object?>
+            {
+                ["completa_observada"] = completaObservada,
+                ["estado"] = estado,
+                ["error_activo"] = error,
+                ["ultimo_error"] = ultimoError,
+                ["ultima_observacion_admitida"] = entrega.UltimaAdmitida is null
+                    ? null
+                    : JsonEstricto.Leer(System.Text.Encoding.UTF8.GetBytes(entrega.UltimaAdmitida.Payload)),
+                ["entrega_pendiente"] = new Dictionary<string, object?>
+                {
+                    ["especiales"] = entrega.Especiales,
+                    ["ordinaria"] = entrega.Ordinaria,
+                    ["codigo"] = entrega.UltimoCodigo,
+                    ["conflicto"] = entrega.BloqueadaPorConflicto,
+                    ["auditoria"] = entrega.CodigoAuditoria
+                }
+            })
         });
     }
 }

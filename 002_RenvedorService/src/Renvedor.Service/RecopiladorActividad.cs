@@ -295,8 +295,25 @@ internal sealed class RecopiladorActividad : IDisposable
         var nueva = new Dictionary<IdentidadSenal, IReadOnlyDictionary<string, object?>>();
         foreach (var estado in estados.Values)
         {
-            nueva.Add(estado.Identidad, new ReadOnlyDictionary<string, object?>(VistaRecopilador.Fila(
-                actor, estado.Identidad, estado.CompletaObservada, estado.Estado, estado.Error, estado.UltimoError)));
+            var pendientes = actor.Consultar(estado.Identidad);
+            nueva.Add(estado.Identidad, new ReadOnlyDictionary<string, object?>(new Dictionary<string, object?>
+            {
+                ["completa_observada"] = estado.CompletaObservada,
+                ["estado"] = estado.Estado,
+                ["error_activo"] = estado.Error,
+                ["ultimo_error"] = estado.UltimoError,
+                ["ultima_observacion_admitida"] = pendientes.UltimaAdmitida is null
+                    ? null
+                    : JsonEstricto.Leer(Encoding.UTF8.GetBytes(pendientes.UltimaAdmitida.Payload)),
+                ["entrega_pendiente"] = new Dictionary<string, object?>
+                {
+                    ["especiales"] = pendientes.Especiales,
+                    ["ordinaria"] = pendientes.Ordinaria,
+                    ["codigo"] = pendientes.UltimoCodigo,
+                    ["conflicto"] = pendientes.BloqueadaPorConflicto,
+                    ["auditoria"] = pendientes.CodigoAuditoria,
+                },
+            }));
         }
         vista = new ReadOnlyDictionary<IdentidadSenal, IReadOnlyDictionary<string, object?>>(nueva);
     }

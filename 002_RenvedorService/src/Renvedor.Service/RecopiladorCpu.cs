@@ -1,4 +1,6 @@
 using System.Collections.ObjectModel;
+using System.Text;
+using Renvedor.Comunicacion;
 using Renvedor.Contratos;
 using Renvedor.Medicion;
 using Renvedor.Persistencia;
@@ -243,10 +245,27 @@ internal sealed class RecopiladorCpu : IDisposable
         {
             return;
         }
+        var pendientes = actor.Consultar(identidad);
         vista = new ReadOnlyDictionary<IdentidadSenal, IReadOnlyDictionary<string, object?>>(new Dictionary<IdentidadSenal, IReadOnlyDictionary<string, object?>>
         {
-            [identidad] = new ReadOnlyDictionary<string, object?>(VistaRecopilador.Fila(
-                actor, identidad, completaObservada, estado, error, ultimoError)),
+            [identidad] = new ReadOnlyDictionary<string, object?>(new Dictionary<string, object?>
+            {
+                ["completa_observada"] = completaObservada,
+                ["estado"] = estado,
+                ["error_activo"] = error,
+                ["ultimo_error"] = ultimoError,
+                ["ultima_observacion_admitida"] = pendientes.UltimaAdmitida is null
+                    ? null
+                    : JsonEstricto.Leer(Encoding.UTF8.GetBytes(pendientes.UltimaAdmitida.Payload)),
+                ["entrega_pendiente"] = new Dictionary<string, object?>
+                {
+                    ["especiales"] = pendientes.Especiales,
+                    ["ordinaria"] = pendientes.Ordinaria,
+                    ["codigo"] = pendientes.UltimoCodigo,
+                    ["conflicto"] = pendientes.BloqueadaPorConflicto,
+                    ["auditoria"] = pendientes.CodigoAuditoria,
+                },
+            }),
         });
     }
 
