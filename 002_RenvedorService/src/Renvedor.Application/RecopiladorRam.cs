@@ -73,6 +73,7 @@ internal sealed class RecopiladorRam
             {
                 error = c;
                 ultimoError = c;
+                detalle = null;
                 estado = "error";
                 ventana.Reiniciar();
             }));

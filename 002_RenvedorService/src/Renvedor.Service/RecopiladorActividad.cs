@@ -71,6 +71,8 @@ internal sealed class RecopiladorActividad : IDisposable
                     {
                         observada.Error = c;
                         observada.UltimoError = c;
+                        observada.Detalle = null;
+                        observada.CodigoWindows = null;
                         observada.Estado = "error";
                         observada.Ventana.Reiniciar();
                     }));

@@ -63,6 +63,8 @@ internal sealed class RecopiladorCpu : IDisposable
                 {
                     error = c;
                     ultimoError = c;
+                    detalle = null;
+                    codigoWindows = null;
                     estado = "error";
                     ventana!.Reiniciar();
                 }));

@@ -56,6 +56,8 @@ internal sealed class RecopiladorEspacio
                     {
                         observada.Error = c;
                         observada.UltimoError = c;
+                        observada.Detalle = null;
+                        observada.CodigoWindows = null;
                         observada.Estado = "error";
                     }));
             }

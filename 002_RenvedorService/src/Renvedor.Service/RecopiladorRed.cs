@@ -59,6 +59,8 @@ internal sealed class RecopiladorRed
                     {
                         observada.Error = c;
                         observada.UltimoError = c;
+                        observada.Detalle = null;
+                        observada.CodigoWindows = null;
                         observada.Estado = "error";
                         observada.Ventana.Reiniciar();
                     },

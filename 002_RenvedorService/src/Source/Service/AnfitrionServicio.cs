@@ -1444,7 +1444,9 @@ namespace Renvedor.Servicio
                         {
                             accionesConexion?.SolicitarParadaAsincrona().GetAwaiter().GetResult();
                             CerrarDescubrimiento();
+                            direccionesDdns?.Cerrar();
                             destinos?.CerrarAsincrono().GetAwaiter().GetResult();
+                            trabajadorDdns?.Finalizar();
                             lock (puertaResultados)
                             {
                                 lock (puerta)
