@@ -183,9 +183,13 @@ VALUES(@categoria,@clave,@tag,@nativa,@contexto) ON CONFLICT(category,[key],tag_
     }
     internal void MarcarAntecedenteRedDesconocido() {
         ExigirActiva();
+        var serializador=new System.Web.Script.Serialization.JavaScriptSerializer();
+        System.Collections.Generic.Dictionary<string,object?> global=serializador.Deserialize<System.Collections.Generic.Dictionary<string,object?>>(
+            (string)RepositorioConfiguracion.Escalar(conexion,transaccion,"SELECT global_json FROM service_meta WHERE id=1;")!);
+        global["publicacion_red_antecedente_desconocido"]=true;
         RepositorioConfiguracion.EjecutarSql(conexion,transaccion,
             "UPDATE service_meta SET global_json=@global WHERE id=1;","@global",
-            "{\"publicacion_red_antecedente_desconocido\":true}");
+            serializador.Serialize(global));
     }
     internal void GuardarControlDdns(Guid generacion,string concesion,string json) {
         ExigirActiva(); ControlReconciliacionDdns.Leer(json);

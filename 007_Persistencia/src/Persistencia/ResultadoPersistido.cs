@@ -49,7 +49,7 @@ namespace Renvedor.Persistencia
             if (partes.Length != (sdk || cfg ? 3 : 1) || (actor.Length != 1 && actor.Length != 3))
                 throw new FormatException("Resultado durable no válido.");
             return new ResultadoPersistido(solicitud, huella, actor[0], partes[sdk || cfg ? 1 : 0], epoca, revision, creadoUtc,
-                actor.Length == 3 ? actor[1] : null,
+                actor.Length == 3 && actor[1].Length != 0 ? actor[1] : null,
                 actor.Length == 3 && actor[2].Length != 0 ? int.Parse(actor[2], NumberStyles.None, CultureInfo.InvariantCulture) : (int?)null,
                 sdk ? partes[2] : null, cfg ? partes[2] : null);
         }

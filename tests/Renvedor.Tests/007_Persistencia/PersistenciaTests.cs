@@ -155,6 +155,13 @@ namespace Renvedor.Tests.Persistencia
             Assert.True(posible);
             Assert.Equal(Enumerable.Range(0, 7), etapas.Select(e => (int)e));
             ComprobarReconstruida(id);
+            // La marca del antecedente de red se suma a la configuración global sin borrar lo ya guardado.
+            using (var repositorio = RepositorioConfiguracion.Abrir(raiz, protector))
+            {
+                repositorio.Escribir(e => { e.GuardarGlobalExterno("{\"senales_externas\":[]}"); e.MarcarAntecedenteRedDesconocido(); });
+                Assert.Contains("senales_externas", repositorio.Leer().ConfiguracionGlobalJson);
+                Assert.Contains("publicacion_red_antecedente_desconocido", repositorio.Leer().ConfiguracionGlobalJson);
+            }
         }
 
         [Fact]
