@@ -263,7 +263,8 @@ namespace Renvedor.Comunicacion
                 Int64 entero64;
                 if (entero && Int64.TryParse(forma, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out entero64)) { return entero64; }
                 Decimal decimalValor;
-                if (Decimal.TryParse(forma, NumberStyles.Float, CultureInfo.InvariantCulture, out decimalValor)) { return decimalValor; }
+                if (Decimal.TryParse(forma, NumberStyles.Float, CultureInfo.InvariantCulture, out decimalValor)
+                    && (decimalValor != 0m || Double.Parse(forma, NumberStyles.Float, CultureInfo.InvariantCulture) == 0d)) { return decimalValor; }
                 Double doble;
                 if (Double.TryParse(forma, NumberStyles.Float, CultureInfo.InvariantCulture, out doble) && !Double.IsInfinity(doble) && !Double.IsNaN(doble))
                 {
