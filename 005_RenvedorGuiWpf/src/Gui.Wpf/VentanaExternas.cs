@@ -426,14 +426,16 @@ namespace Renvedor.InterfazWpf {
             if(cuenta.Length == 0) return;
             int turno = seleccion;
             cargando = true; formulario.IsEnabled = false; guardar.IsEnabled = false;
+            PrincipalWindows agregado = null;
             try {
                 string sid = await Task.Run(()=>cuenta.StartsWith("S-1-", StringComparison.Ordinal)
                     ? new SecurityIdentifier(cuenta).Value
                     : ((SecurityIdentifier)new NTAccount(cuenta).Translate(typeof(SecurityIdentifier))).Value);
-                PrincipalWindows agregado = await resolver.Resolver(sid, vida.Token);
+                agregado = await resolver.Resolver(sid, vida.Token);
                 if(!cerrada && turno == seleccion) { AgregarPrincipales(new[] { agregado }); cuentaManual.Clear(); }
-            } catch(Exception) {
-                if(!cerrada) mensaje.Text = "Windows no pudo resolver la cuenta. Compruebe el nombre o añada su SID.";
+            } catch(Exception e) {
+                if(!cerrada) mensaje.Text = agregado != null ? "No se pudo añadir la cuenta: " + e.Message
+                    : "Windows no pudo resolver la cuenta. Compruebe el nombre o añada su SID.";
             } finally {
                 cargando = false;
                 if(!cerrada) { formulario.IsEnabled = true; guardar.IsEnabled = definicion != null; }

@@ -31,6 +31,7 @@ namespace Renvedor.InterfazWpf
             {
                 mensajeRegistro = "No se pudo consultar el inicio de Renvedor de esta cuenta.";
             }
+            if (mensajeRegistro != null) iniciar = preferencias.InicioAutomatico;
             if (mensajeRegistro == null && iniciar != preferencias.InicioAutomatico)
             {
                 mensajeRegistro =

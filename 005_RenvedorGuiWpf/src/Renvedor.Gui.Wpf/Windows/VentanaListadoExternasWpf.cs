@@ -197,8 +197,8 @@ internal sealed class VentanaListadoExternasWpf : FluentWindow
         Loaded += async (_, _) => await Recargar();
         Closed += (_, _) => { cerrada = true; vida.Cancel(); turno++; };
         actualizar.Click += async (_, _) => await Recargar();
-        anterior.Click += async (_, _) => { if (!cargando) { offset = Math.Max(0, offset - 10); await Recargar(); } };
-        siguiente.Click += async (_, _) => { if (!cargando) { offset += 10; await Recargar(); } };
+        anterior.Click += async (_, _) => { if (!cargando) await Recargar(Math.Max(0, offset - 10)); };
+        siguiente.Click += async (_, _) => { if (!cargando) await Recargar(offset + 10); };
         lista.SelectionChanged += async (_, _) => await CargarDetalle();
         lista.MouseDoubleClick += async (_, _) =>
         {
@@ -224,7 +224,7 @@ internal sealed class VentanaListadoExternasWpf : FluentWindow
         return (Dictionary<string, object?>)respuesta["data"]!;
     }
 
-    private async Task Recargar()
+    private async Task Recargar(int? pagina = null)
     {
         if (cargando || cerrada || editando) return;
         cargando = true;
@@ -232,8 +232,9 @@ internal sealed class VentanaListadoExternasWpf : FluentWindow
         try
         {
             var datos = await Consultar("GetExternalSignals",
-                new() { ["offset"] = offset, ["limit"] = 10 });
+                new() { ["offset"] = pagina ?? offset, ["limit"] = 10 });
             if (cerrada) return;
+            offset = pagina ?? offset;
             var filas = ((IEnumerable)datos["items"]!).Cast<Dictionary<string, object?>>()
                 .Select(d => new FilaListadoExterna { Datos = d })
                 .ToArray();
