@@ -30,7 +30,7 @@ public sealed class PeriodoVentana {
     internal PeriodoVentana(InstanteMedicion inicio, InstanteMedicion fin) {
         TimeSpan delta = fin.Monotonico - inicio.Monotonico;
         InicioUtc = inicio.Utc; FinUtc = fin.Utc; DuracionSegundos = (decimal)delta.Ticks / 10000000m;
-        RelojAjustado = (fin.Utc - inicio.Utc) != delta;
+        RelojAjustado = ((fin.Utc - inicio.Utc) - delta).Duration() > TimeSpan.FromSeconds(1);
     }
     public DateTimeOffset InicioUtc { get; } public DateTimeOffset FinUtc { get; }
     public decimal DuracionSegundos { get; } public bool RelojAjustado { get; }
