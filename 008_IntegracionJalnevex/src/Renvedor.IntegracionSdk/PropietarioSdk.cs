@@ -475,6 +475,7 @@ namespace Renvedor.IntegracionSdk
                 { _ = anterior.Completion.Exception; }
                 if (inicioAnterior != null) try { await inicioAnterior.ConfigureAwait(false); }
                 catch (Exception) { }
+                lock (puerta) cicloAnterior = tareaCiclo;
                 if (cicloAnterior != null) await cicloAnterior.ConfigureAwait(false);
                 DesuscribirEstado(anterior); anterior.Dispose();
                 lock (puerta)
