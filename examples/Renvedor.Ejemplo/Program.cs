@@ -64,7 +64,8 @@ namespace Renvedor.Ejemplo
                 Console.WriteLine("SubmitSignal: " + enviada["result"] + " " + Codigo(enviada) + " " + Texto(enviada["data"]));
                 return 0;
             }
-            catch (Exception error) when (error is ErrorProtocolo || error is IOException || error is InvalidOperationException || error is UnauthorizedAccessException)
+            catch (Exception error) when (error is ErrorProtocolo || error is IOException || error is InvalidOperationException || error is UnauthorizedAccessException
+                || error is FormatException)
             {
                 Console.Error.WriteLine("Error: " + error.Message);
                 return 1;
