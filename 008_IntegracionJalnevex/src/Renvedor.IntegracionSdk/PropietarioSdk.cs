@@ -467,7 +467,7 @@ namespace Renvedor.IntegracionSdk
         {
             await DrenarDdnsAsincrono().ConfigureAwait(false);
             JalnevexClient anterior; Task inicioAnterior, cicloAnterior;
-            lock (puerta) { anterior = cliente; inicioAnterior = inicio; cicloAnterior = tareaCiclo; }
+            lock (puerta) { anterior = cliente; inicioAnterior = inicio; }
             try
             {
                 try { await anterior.StopAsync().ConfigureAwait(false); }

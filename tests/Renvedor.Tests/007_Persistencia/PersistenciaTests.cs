@@ -159,8 +159,9 @@ namespace Renvedor.Tests.Persistencia
             using (var repositorio = RepositorioConfiguracion.Abrir(raiz, protector))
             {
                 repositorio.Escribir(e => { e.GuardarGlobalExterno("{\"senales_externas\":[]}"); e.MarcarAntecedenteRedDesconocido(); });
-                Assert.Contains("senales_externas", repositorio.Leer().ConfiguracionGlobalJson);
-                Assert.Contains("publicacion_red_antecedente_desconocido", repositorio.Leer().ConfiguracionGlobalJson);
+                var global = repositorio.Leer().ConfiguracionGlobalJson;
+                Assert.Contains("senales_externas", global);
+                Assert.Contains("publicacion_red_antecedente_desconocido", global);
             }
         }
 
