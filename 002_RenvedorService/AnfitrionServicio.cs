@@ -379,12 +379,12 @@ namespace Renvedor.Servicio
 
         private void CerrarEmisor()
         {
-            var emisorAActual = emisor;
+            var emisorActual = emisor;
             emisor = null;
-            if (emisorAActual == null) return;
+            if (emisorActual == null) return;
             try
             {
-                emisorAActual.Dispose();
+                emisorActual.Dispose();
             }
             catch (Exception)
             {
@@ -549,7 +549,7 @@ namespace Renvedor.Servicio
         private VistaConsultas ConstruirVista(EstadoSesionSdk estadoSdk)
         {
             VistaInventario inventario = descubrimiento?.Consultar();
-            RecopiladoresDestino recopiladoresRepetidos = mediciones;
+            RecopiladoresDestino recopiladoresActuales = mediciones;
             SaludServicio saludActual;
             CoordinadorConfiguracion coordinadorActual;
             lock (puerta)
@@ -570,12 +570,12 @@ namespace Renvedor.Servicio
                 codigoInventario = saludActual.CodigoConfiguracion
                     ?? "base_inaccesible";
             if (configuracion == null ||
-                (recopiladoresRepetidos != null
-                 && (recopiladoresRepetidos.Epoca != configuracion.Epoca
-                     || recopiladoresRepetidos.Generacion
+                (recopiladoresActuales != null
+                 && (recopiladoresActuales.Epoca != configuracion.Epoca
+                     || recopiladoresActuales.Generacion
                      != configuracion.GeneracionBuffer)))
-                recopiladoresRepetidos = null;
-            var confirmados = recopiladoresRepetidos?.Consultar(configuracion);
+                recopiladoresActuales = null;
+            var confirmados = recopiladoresActuales?.Consultar(configuracion);
             SaludPaquete saludPaquete = SaludPaquete.Calcular(configuracion, confirmados);
             var estadoEnergia = energiaS0?.Consultar();
             string codigoEnergia = estadoEnergia?["code"] as string;
@@ -772,7 +772,7 @@ namespace Renvedor.Servicio
                     {
                         try
                         {
-                            fila["lectura_reciente"] = recopiladoresRepetidos.ConsultarLecturas(
+                            fila["lectura_reciente"] = recopiladoresActuales.ConsultarLecturas(
                                 configuracion, ajuste.Identidad.Categoria,
                                 ajuste.Identidad.Clave, ajuste.Identidad.Tag);
                         }
@@ -799,13 +799,13 @@ namespace Renvedor.Servicio
                 inventario?.Version ?? "inventario_no_disponible", estado,
                 ajustesPublicos, gruposPublicos, codigoInventario, vistaDdns,
                 direccionesDdns?.Vista,
-                recopiladoresRepetidos == null ? null : (Func<string, string, string, object>)(
+                recopiladoresActuales == null ? null : (Func<string, string, string, object>)(
                     (categoria, clave, etiqueta) =>
-                    recopiladoresRepetidos.ConsultarLecturas(
+                    recopiladoresActuales.ConsultarLecturas(
                         configuracion, categoria, clave, etiqueta)),
-                recopiladoresRepetidos == null ? null : (Func<string, string, string, object>)(
+                recopiladoresActuales == null ? null : (Func<string, string, string, object>)(
                     (categoria, clave, etiqueta) =>
-                    recopiladoresRepetidos.ConsultarHistorico(
+                    recopiladoresActuales.ConsultarHistorico(
                         configuracion, categoria, clave, etiqueta)));
         }
 

@@ -611,14 +611,14 @@ namespace Renvedor.Servicio
                     }
                     if (conocida != null)
                     {
-                        bool coincideConocada = conocida.Epoca == tenencia.Epoca &&
+                        bool coincideConocida = conocida.Epoca == tenencia.Epoca &&
                             conocida.RevisionPolitica == politica.Revision &&
                             conocida.ReferenciaFuente == objetivo.Referencia &&
                             EstadoCoincide((Dictionary<string, object>)JsonEstricto.Leer(
                                     System.Text.Encoding.UTF8.GetBytes(conocida.DeseadoJson)),
                                 (Dictionary<string, object>)JsonEstricto.Leer(
                                     System.Text.Encoding.UTF8.GetBytes(objetivo.Json)));
-                        if (!coincideConocada)
+                        if (!coincideConocida)
                         {
                             coordinador.ResolverDdns(politica.Generacion, politica.Concesion, politica.Revision,
                                 "indeterminada", "ddns_resultado_indeterminado", conocida, false, true);
