@@ -1077,7 +1077,7 @@ namespace Renvedor.Servicio
                         ["configurada"] = politicaLocal != null,
                         ["estado"] = estado,
                         ["modo"] = politicaLocal?.Modo,
-                        ["fuente"] = (Dictionary<string,object>)politicaLocal?.Fuente?.Proyectar(),
+                        ["fuente"] = politicaLocal?.Fuente?.Proyectar(),
                         ["revision_politica"] = politicaLocal?.Revision.ToString(
                             System.Globalization.CultureInfo.InvariantCulture),
                         ["codigo"] = codigo,
@@ -1623,7 +1623,7 @@ namespace Renvedor.Servicio
                         }
                         var envelope = new Dictionary<string, object>
                         {
-                            ["senal"] = (Dictionary<string, object>)senal.Campos(false),
+                            ["senal"] = senal.Campos(false),
                             ["valor"] = carga["valor"],
                             ["fecha"] = ahora.ToString("o"), ["sid"] = actor.Sid
                         };
@@ -1680,7 +1680,7 @@ namespace Renvedor.Servicio
                     return new Renvedor.Comunicacion.RespuestaOperacion("ok",
                         new Dictionary<string, object>
                         {
-                            ["id"] = id, ["definicion"] = (Dictionary<string, object>)
+                            ["id"] = id, ["definicion"] =
                                 (aprobada ?? propuesta.Senal).Campos(true),
                             ["aprobada"] = aprobada != null, ["intentos"] = intentos
                         });
