@@ -872,7 +872,7 @@ namespace Renvedor.Servicio
             catch (Exception)
             {
                 codigoPersistenciaDdns = "ddns_persistencia_no_disponible";
-                siguienteAutoridadDdns = reloj.TiempoMonotonico + TimeSpan.FromSeconds(5);
+                siguienteAutoridadDdns = reloj.TiempoMonotonico + TimeSpan.FromSeconds(PredeterminadosDdns.ReintentoPersistenciaSegundos);
             }
         }
 
@@ -1311,7 +1311,7 @@ namespace Renvedor.Servicio
                         codigoAliasDdns = null;
                     }
                 }
-                catch (Exception) { codigoAliasDdns = "ddns_persistencia_no_disponible"; siguienteAliasDdns = reloj.TiempoMonotonico + TimeSpan.FromSeconds(5); }
+                catch (Exception) { codigoAliasDdns = "ddns_persistencia_no_disponible"; siguienteAliasDdns = reloj.TiempoMonotonico + TimeSpan.FromSeconds(PredeterminadosDdns.ReintentoPersistenciaSegundos); }
             }
         }
 

@@ -84,7 +84,7 @@ internal sealed class GestorDireccionesDdns
         }
         if (pendiente is null && reloj.TiempoMonotonico >= siguiente)
         {
-            siguiente = reloj.TiempoMonotonico + TimeSpan.FromSeconds(10);
+            siguiente = reloj.TiempoMonotonico + TimeSpan.FromSeconds(PredeterminadosDdns.DireccionesSegundos);
             contextoLectura = contexto;
             pendiente = Task.Run(leer);
         }

@@ -264,7 +264,7 @@ namespace Renvedor.Servicio
                 bool mismaDireccion = existente != null && existente.Revision == politica.Revision &&
                     existente.Referencia == referencia;
                 TimeSpan desde = mismaDireccion ? existente.Desde : reloj.TiempoMonotonico;
-                bool estable = reloj.TiempoMonotonico - desde >= TimeSpan.FromSeconds(30);
+                bool estable = reloj.TiempoMonotonico - desde >= TimeSpan.FromSeconds(PredeterminadosDdns.EstabilidadSegundos);
                 if (mismaDireccion && existente.Estable == estable &&
                     existente.Advertencia == eleccion.Codigo)
                 {
@@ -739,7 +739,7 @@ namespace Renvedor.Servicio
                 GuardarFalloLocal(falloPolitica, error is ErrorConfiguracion &&
                     ((ErrorConfiguracion)error).Codigo == "ddns_limite_pendientes"
                     ? "ddns_limite_pendientes" : "ddns_persistencia_no_disponible");
-                siguientePersistencia = reloj.TiempoMonotonico + TimeSpan.FromSeconds(5);
+                siguientePersistencia = reloj.TiempoMonotonico + TimeSpan.FromSeconds(PredeterminadosDdns.ReintentoPersistenciaSegundos);
             }
         }
 
