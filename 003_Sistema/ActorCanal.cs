@@ -25,10 +25,10 @@ namespace Renvedor.Comunicacion
             using (var actor = System.Diagnostics.Process.GetProcessById(proceso))
             {
                 if (identidad == null) throw new InvalidOperationException("No existe token impersonado.");
-                int sesionToken, elevado, tipoLongitud, obtenidaLongitud;
+                int sesionToken, elevado, tipoElevacion, obtenidaLongitud;
                 PrimitivasCanal.Exigir(PrimitivasCanal.GetTokenInformation(identidad.Token, 12, out sesionToken, 4, out obtenidaLongitud));
                 PrimitivasCanal.Exigir(PrimitivasCanal.GetTokenInformation(identidad.Token, 20, out elevado, 4, out obtenidaLongitud));
-                PrimitivasCanal.Exigir(PrimitivasCanal.GetTokenInformation(identidad.Token, 18, out tipoLongitud, 4, out obtenidaLongitud));
+                PrimitivasCanal.Exigir(PrimitivasCanal.GetTokenInformation(identidad.Token, 18, out tipoElevacion, 4, out obtenidaLongitud));
                 if (identidad == null || !identidad.IsAuthenticated ||
                     identidad.User.Value == "S-1-5-7" ||
                     sesionToken != actor.SessionId)
@@ -50,7 +50,7 @@ namespace Renvedor.Comunicacion
                     GruposHabilitados = Array.AsReadOnly(tokenGrupos),
                     Creacion = actor.StartTime.ToUniversalTime().Ticks,
                     Elevado = elevado != 0,
-                    TipoElevacion = tipoLongitud
+                    TipoElevacion = tipoElevacion
                 };
                 e.Administrador = new WindowsPrincipal(identidad)
                     .IsInRole(WindowsBuiltInRole.Administrator);
