@@ -104,9 +104,9 @@ namespace Renvedor.Comunicacion
             }
         }
 
-        internal static Byte[] Error(String requestId, VistaConsultas cabecera, String result, String code, String message)
+        internal static Byte[] Error(String solicitud, VistaConsultas cabecera, String resultado, String codigo, String mensaje)
         {
-            return Sobre(requestId, cabecera, result, null, code, message, null);
+            return Sobre(solicitud, cabecera, resultado, null, codigo, mensaje, null);
         }
 
         internal static Boolean EsMutacion(Byte[] mensaje)
