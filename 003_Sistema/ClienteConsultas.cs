@@ -19,7 +19,7 @@ namespace Renvedor.Comunicacion
             var solicitud=Guid.NewGuid().ToString("D");
             var mensaje=JsonEstricto.Escribir(new Dictionary<string,object>{
                 {"protocol",1},{"requestId",solicitud},{"operation",operacion},{"payload",carga}});
-            if(mensaje.Length>262144) throw JsonEstricto.Invalido();
+            if(mensaje.Length>JsonEstricto.LimiteBytes) throw JsonEstricto.Invalido();
             using(var canal=await TransporteWindows.AbrirAsincrono(destino,cancelacion).ConfigureAwait(false))
             {
                 TransporteWindows.VerificarServidor(canal,destino);
