@@ -37,7 +37,7 @@ namespace Renvedor.Comunicacion
                 var principalActual = new WindowsPrincipal(identidad);
                 var tokenGrupos = incluirGrupos ? Enumerable.ToArray(Enumerable.Distinct(
                     from grupo in Enumerable.OfType<SecurityIdentifier>(
-                        (System.Collections.IEnumerable)identidad.Groups)
+                        identidad.Groups)
                     where principalActual.IsInRole(grupo) select grupo.Value))
                     : new string[0];
                 if (tokenGrupos.Length > 256)
