@@ -33,8 +33,7 @@ namespace Renvedor.Comunicacion
 
         internal static Dictionary<String, Object> CopiarObjeto(IDictionary<String, Object> valor)
         {
-            Object copia = Leer(Escribir(valor));
-            return (Dictionary<String, Object>)copia;
+            return (Dictionary<String, Object>)Leer(Escribir(valor));
         }
 
         internal static ErrorProtocolo Invalido()
