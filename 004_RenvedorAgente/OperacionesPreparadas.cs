@@ -106,7 +106,7 @@ namespace Renvedor.Mutaciones
             if (tipo != "RebuildConfiguration" && coordinador == null) { throw new ErrorConfiguracion("base_inaccesible", "La configuración no está disponible."); }
             Guid? epoca = carga["expectedEpoch"] == null && tipo == "RebuildConfiguration" ? (Guid?)null : Uuid(carga["expectedEpoch"]);
             long? revision = carga["expectedRevision"] == null && tipo == "RebuildConfiguration" ? (long?)null : Revision(carga["expectedRevision"]);
-            Guid esperada = epoca ?? Guid.Empty; long esperada2 = revision ?? 0;
+            Guid epocaEsperada = epoca ?? Guid.Empty; long revisionEsperada = revision ?? 0;
             SolicitudReconstruccion recon = null; SolicitudSenalExterna externa = null;
             SolicitudConfiguracionDdns ddnsSolicitud = null; SolicitudConfiguracion solicitud = null;
             SolicitudAccionSdk accion = null; object resumen; PlanCambio plan = null;
@@ -118,25 +118,25 @@ namespace Renvedor.Mutaciones
             }
             else if (tipo == "ApplyDdnsConfiguration" && accionesDdns != null)
             {
-                ddnsSolicitud = accionesDdns.Preparar(identificador, esperada, esperada2, Objeto(carga["body"]));
+                ddnsSolicitud = accionesDdns.Preparar(identificador, epocaEsperada, revisionEsperada, Objeto(carga["body"]));
                 resumen = AccionesDdns.Resumen(ddnsSolicitud);
             }
             else if (tipo == "ApplyExternalSignal")
             {
-                externa = coordinador.PrepararExterna(identificador, esperada, esperada2, Objeto(carga["body"]));
+                externa = coordinador.PrepararExterna(identificador, epocaEsperada, revisionEsperada, Objeto(carga["body"]));
                 resumen = new Dictionary<string, object> { { "kind", tipo }, { "senal", externa.Senal.Campos(true) } };
             }
             else if (tipo == "ApplyConfiguration")
             {
-                solicitud = coordinador.ValidarSolicitud(identificador, esperada, esperada2, Objeto(carga["body"]));
+                solicitud = coordinador.ValidarSolicitud(identificador, epocaEsperada, revisionEsperada, Objeto(carga["body"]));
                 try { plan = coordinador.Planificar(solicitud); resumen = Resumen(solicitud, plan); }
                 catch { solicitud.Dispose(); throw; }
             }
             else if (adaptadorSdk != null && AccionesSdk.EsTipo(tipo))
             {
-                accion = adaptadorSdk.Preparar(identificador, esperada, esperada2, tipo, Objeto(carga["body"]));
-                resumen = new Dictionary<string, object> { { "kind", tipo }, { "expectedEpoch", esperada.ToString("D") },
-                    { "expectedRevision", esperada2.ToString(CultureInfo.InvariantCulture) }, { "generation", accion.Generacion.ToString("D") },
+                accion = adaptadorSdk.Preparar(identificador, epocaEsperada, revisionEsperada, tipo, Objeto(carga["body"]));
+                resumen = new Dictionary<string, object> { { "kind", tipo }, { "expectedEpoch", epocaEsperada.ToString("D") },
+                    { "expectedRevision", revisionEsperada.ToString(CultureInfo.InvariantCulture) }, { "generation", accion.Generacion.ToString("D") },
                     { "ids", accion.Ids } };
             }
             else { throw new ErrorConfiguracion("operacion_no_disponible", "Ese tipo de mutación todavía no está conectado."); }
