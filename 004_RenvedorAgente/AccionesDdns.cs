@@ -28,7 +28,7 @@ namespace Renvedor.Mutaciones
             Validar(lote); return coordinador.PrepararDdns(solicitud,epoca,revision,lote);
         }
         public void Validar(SolicitudConfiguracionDdns solicitud) => Validar(solicitud.Parches);
-        public static object Resumen(SolicitudConfiguracionDdns solicitud) => new Dictionary<string,object>{{"kind","ApplyDdnsConfiguration"},{"expectedEpoch",solicitud.Epoca.ToString("D")},{"expectedRevision",solicitud.Revision.ToString(CultureInfo.InvariantCulture)},{"generation",solicitud.Generacion.ToString("D")},{"concesiones",solicitud.Parches.Select(p=>(object)(Dictionary<string,object>)p.Proyectar()).ToArray()},{"impact",solicitud.Impacto()},{"notice","Se guardará configuración DDNS local; el trabajador podrá actuar después. Reconfirmar puede abandonar incertidumbre local sin revertir DNS remoto."}};
+        public static object Resumen(SolicitudConfiguracionDdns solicitud) => new Dictionary<string,object>{{"kind","ApplyDdnsConfiguration"},{"expectedEpoch",solicitud.Epoca.ToString("D")},{"expectedRevision",solicitud.Revision.ToString(CultureInfo.InvariantCulture)},{"generation",solicitud.Generacion.ToString("D")},{"concesiones",solicitud.Parches.Select(p=>(object)p.Proyectar()).ToArray()},{"impact",solicitud.Impacto()},{"notice","Se guardará configuración DDNS local; el trabajador podrá actuar después. Reconfirmar puede abandonar incertidumbre local sin revertir DNS remoto."}};
         private void Validar(IEnumerable<ParchePoliticaDdns> parches)
         {
             var cat=consultar(); var est=coordinador.ConsultarConfiguracion(); if(cat==null||!cat.Vigente||cat.Generacion!=est.GeneracionBuffer) throw new ErrorConfiguracion("ddns_catalogo_no_vigente","Se requiere una fotografía DDNS completa vigente.");
