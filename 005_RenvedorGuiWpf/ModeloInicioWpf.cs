@@ -61,7 +61,7 @@ internal sealed class ModeloInicioWpf : INotifyPropertyChanged
     public string EstadoLateral { get; private set; } = "Consultando servicio";
     public string InventarioBreve { get; private set; } = "Inventario pendiente";
     public string SenalesActivas { get; private set; } = "Sin datos";
-    // Av 7.1 f59: no representar porcentajes ausentes, inválidos o no admitidos.
+    // No representar porcentajes ausentes, inválidos o no admitidos.
     public Visibility VisibilidadBarraCpu { get; private set; } = Visibility.Collapsed;
     public Visibility VisibilidadBarraRam { get; private set; } = Visibility.Collapsed;
     public AdvertenciasInicioWpf ResumenAdvertencias { get; private set; } = AdvertenciasInicioWpf.Crear(null);
@@ -89,7 +89,7 @@ internal sealed class ModeloInicioWpf : INotifyPropertyChanged
     internal void Aplicar(VistaWpf vista, DateTimeOffset recibida)
     {
         Cabecera = vista.Disponible ? "RenvedorAgent disponible" : "RenvedorAgent no disponible";
-        // Av 7.1 f84: ambas capacidades de lectura global se negocian y se consumen
+        // Ambas capacidades de lectura global se negocian y se consumen
         // juntas. Una respuesta inválida no conserva ninguna curva antigua.
         object? latest;
         IReadOnlyDictionary<string, object?> capacidades = DatosWpf.Objeto(vista.Estado, "capabilities");
