@@ -70,7 +70,7 @@ namespace Renvedor.InterfazWpf {
         private NamedPipeServerStream CrearServidor() {
             // Deniega a cualquier cuenta de red; permite solo al usuario
             // actual y a LocalSystem.
-            var didl =
+            var sddl =
                 "D:P(D;;GA;;;NU)" +
                 "(A;;GA;;;" + sid + ")" +
                 "(A;;GA;;;SY)";
@@ -78,7 +78,7 @@ namespace Renvedor.InterfazWpf {
             uint longitud;
             Exigir(NativoActivacionWpf.
                 ConvertStringSecurityDescriptorToSecurityDescriptorW(
-                    didl,
+                    sddl,
                     1,
                     out descriptor,
                     out longitud));

@@ -93,9 +93,9 @@ internal sealed class ModeloInicioWpf : INotifyPropertyChanged
         // juntas. Una respuesta inválida no conserva ninguna curva antigua.
         object? latest;
         IReadOnlyDictionary<string, object?> capacidades = DatosWpf.Objeto(vista.Estado, "capabilities");
-        bool recentes = vista.Disponible && capacidades.TryGetValue("latestReading", out latest) && Equals(latest, 1L);
-        VisibilidadRecientes = recentes ? Visibility.Visible : Visibility.Collapsed;
-        if (!recentes) { CpuReciente.Preparar(null); RamReciente.Preparar(null); }
+        bool recientes = vista.Disponible && capacidades.TryGetValue("latestReading", out latest) && Equals(latest, 1L);
+        VisibilidadRecientes = recientes ? Visibility.Visible : Visibility.Collapsed;
+        if (!recientes) { CpuReciente.Preparar(null); RamReciente.Preparar(null); }
         EstadoLateral = vista.Disponible ? "Servicio disponible" : "Sin respuesta del servicio";
         InventarioBreve = vista.Disponible && vista.Configuracion.Count > 0
             ? vista.Senales.Count.ToString(CultureInfo.CurrentCulture) + " señales"
@@ -179,25 +179,25 @@ internal sealed class ModeloInicioWpf : INotifyPropertyChanged
             && f.ContainsKey("tag") && f["tag"] is null);
         if (fila is null) return;
         nivel = EstadoVisualWpf.Senal(fila);
-        IReadOnlyDictionary<string, object?> o = DatosWpf.Objeto(fila, "ultima_observacion_admitida");
+        IReadOnlyDictionary<string, object?> observacion = DatosWpf.Objeto(fila, "ultima_observacion_admitida");
         estado = Equals(fila.ContainsKey("habilitada") ? fila["habilitada"] : null, false) ? "Desactivada"
             : Equals(fila.ContainsKey("recopilacion_disponible") ? fila["recopilacion_disponible"] : null, false) ? "Recopilación pendiente de aplicación"
             : Humanizar(ConsultorWpf.Texto(fila, "estado"));
-        if (o.Count == 0)
+        if (observacion.Count == 0)
         {
             if (estado is not "Desactivada" and not "Recopilación pendiente de aplicación")
                 estado += " · Esperando el primer registro";
             return;
         }
-        if (o.TryGetValue("valorNumero", out object? v) && v is decimal or long or double or int)
+        if (observacion.TryGetValue("valorNumero", out object? v) && v is decimal or long or double or int)
         {
             try { valor = Convert.ToDecimal(v, CultureInfo.InvariantCulture).ToString("0.##", CultureInfo.CurrentCulture) + " %"; }
             catch (OverflowException) { valor = "Valor no representable"; }
         }
         else valor = "Valor no disponible";
-        string ultimoEstado = Humanizar(ConsultorWpf.Texto(o, "calidad"));
+        string ultimoEstado = Humanizar(ConsultorWpf.Texto(observacion, "calidad"));
         if (!string.Equals(estado, ultimoEstado, StringComparison.CurrentCultureIgnoreCase)) estado += " · Último registro: " + ultimoEstado;
-        DateTimeOffset? referencia = FechasWpf.Leer(ConsultorWpf.Texto(o, "observadoEnUtc"));
+        DateTimeOffset? referencia = FechasWpf.Leer(ConsultorWpf.Texto(observacion, "observadoEnUtc"));
         if (referencia is not null)
         {
             fecha = FechasWpf.Local(referencia.Value);

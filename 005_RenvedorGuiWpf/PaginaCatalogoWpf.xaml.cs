@@ -70,21 +70,21 @@ public partial class PaginaCatalogoWpf : UserControl
         {
             Titulo.Text = titulo;
             Resumen.Text = resumen;
-            var qué = filas.ToArray();
-            var deseadas = qué.ToDictionary(f => f.Identidad, StringComparer.Ordinal);
-            foreach (var f in qué)
+            var nuevas = filas.ToArray();
+            var deseadas = nuevas.ToDictionary(f => f.Identidad, StringComparer.Ordinal);
+            foreach (var f in nuevas)
             {
                 f.SerieReciente = titulo == "Señales" ? BuscarSerieReciente?.Invoke(f.Identidad) : null;
             }
-            OrganizarRed(qué);
+            OrganizarRed(nuevas);
             var usados = new HashSet<string>(StringComparer.Ordinal);
-            foreach (var f in qué)
+            foreach (var f in nuevas)
             {
                 f.Familia = CompartirGrupo(f.Familia, usados);
                 f.Relevancia = CompartirGrupo(f.Relevancia, usados);
                 f.Recurso = CompartirGrupo(f.Recurso, usados);
             }
-            if (qué.Any(f => f.EsNicBasica))
+            if (nuevas.Any(f => f.EsNicBasica))
             {
                 foreach (var id in grupos.Keys.Where(k => k.StartsWith("senal\0sistema\0Red\0disponibilidad\0", StringComparison.Ordinal)))
                     usados.Add(id);
@@ -92,16 +92,16 @@ public partial class PaginaCatalogoWpf : UserControl
             var existentes = catalogo.ToDictionary(f => f.Identidad, StringComparer.Ordinal);
             for (int i = catalogo.Count - 1; i >= 0; i--)
                 if (!deseadas.ContainsKey(catalogo[i].Identidad)) catalogo.RemoveAt(i);
-            for (int i = 0; i < qué.Length; i++)
+            for (int i = 0; i < nuevas.Length; i++)
             {
-                if (existentes.TryGetValue(qué[i].Identidad, out var fila))
+                if (existentes.TryGetValue(nuevas[i].Identidad, out var fila))
                 {
-                    fila.ActualizarDesde(qué[i]);
+                    fila.ActualizarDesde(nuevas[i]);
                     if (!ReferenceEquals(catalogo[i], fila)) catalogo.Move(catalogo.IndexOf(fila), i);
                 }
                 else
                 {
-                    catalogo.Insert(i, qué[i]);
+                    catalogo.Insert(i, nuevas[i]);
                 }
             }
             bool señales = titulo == "Señales";

@@ -48,7 +48,7 @@ internal sealed class ArchivoPreferenciasWpf
         {
             if (!File.Exists(ruta))
             {
-                using var nuevaCuenta = new FileStream(ruta, FileMode.Open, FileAccess.Read, FileShare.Read);
+                using var inexistente = new FileStream(ruta, FileMode.Open, FileAccess.Read, FileShare.Read);
             }
 
             var bytes = File.ReadAllBytes(ruta);

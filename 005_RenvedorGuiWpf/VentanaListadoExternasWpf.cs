@@ -310,9 +310,9 @@ internal sealed class VentanaListadoExternasWpf : FluentWindow
         insignia.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
         var estiloInsignia = new Style(typeof(Border));
         estiloInsignia.Setters.Add(new Setter(Border.BackgroundProperty, new DynamicResourceExtension("FondoEstadoAdvertenciaBrush")));
-        var apaInsignia = new DataTrigger { Binding = new System.Windows.Data.Binding("Aprobada"), Value = true };
-        apaInsignia.Setters.Add(new Setter(Border.BackgroundProperty, new DynamicResourceExtension("FondoEstadoCorrectoBrush")));
-        estiloInsignia.Triggers.Add(apaInsignia);
+        var aprobadaInsignia = new DataTrigger { Binding = new System.Windows.Data.Binding("Aprobada"), Value = true };
+        aprobadaInsignia.Setters.Add(new Setter(Border.BackgroundProperty, new DynamicResourceExtension("FondoEstadoCorrectoBrush")));
+        estiloInsignia.Triggers.Add(aprobadaInsignia);
         insignia.SetValue(FrameworkElement.StyleProperty, estiloInsignia);
         var etiqueta = new FrameworkElementFactory(typeof(TextBlock));
         etiqueta.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding("Estado"));
@@ -320,9 +320,9 @@ internal sealed class VentanaListadoExternasWpf : FluentWindow
         etiqueta.SetValue(TextBlock.FontSizeProperty, 12.0);
         var estiloEtiqueta = new Style(typeof(TextBlock));
         estiloEtiqueta.Setters.Add(new Setter(TextBlock.ForegroundProperty, new DynamicResourceExtension("TextoEstadoAdvertenciaBrush")));
-        var apaEtiqueta = new DataTrigger { Binding = new System.Windows.Data.Binding("Aprobada"), Value = true };
-        apaEtiqueta.Setters.Add(new Setter(TextBlock.ForegroundProperty, new DynamicResourceExtension("TextoEstadoCorrectoBrush")));
-        estiloEtiqueta.Triggers.Add(apaEtiqueta);
+        var aprobadaEtiqueta = new DataTrigger { Binding = new System.Windows.Data.Binding("Aprobada"), Value = true };
+        aprobadaEtiqueta.Setters.Add(new Setter(TextBlock.ForegroundProperty, new DynamicResourceExtension("TextoEstadoCorrectoBrush")));
+        estiloEtiqueta.Triggers.Add(aprobadaEtiqueta);
         etiqueta.SetValue(FrameworkElement.StyleProperty, estiloEtiqueta);
         insignia.AppendChild(etiqueta);
         plantilla.AppendChild(insignia);

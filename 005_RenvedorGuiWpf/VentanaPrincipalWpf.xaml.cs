@@ -97,11 +97,11 @@ public partial class VentanaPrincipalWpf : FluentWindow
                 ResumenCondicionesDdns(estado, "errores", "errores de gestión") + " " +
                 ResumenCondicionesDdns(estado, "advertencias", "condiciones locales"));
         }
-        var consultaLimpia = ultimaDdns.Codigo is null ? "" : "\nConsulta: " + ultimaDdns.Codigo +
+        var incidenciaConsulta = ultimaDdns.Codigo is null ? "" : "\nConsulta: " + ultimaDdns.Codigo +
             " · " + ultimaDdns.Mensaje;
         DiagnosticoDdns.Text =
             "Estado: " + ModeloInicioWpf.Humanizar(ConsultorWpf.Texto(estado, "estado")) +
-            " · Autorizaciones actualizadas: " + DatosWpf.Booleano(estado, "vigente") + consultaLimpia +
+            " · Autorizaciones actualizadas: " + DatosWpf.Booleano(estado, "vigente") + incidenciaConsulta +
             "\nErrores de gestión: " + CodigosDdns(estado, "errores") +
             "\nAdvertencias locales: " + CodigosDdns(estado, "advertencias") +
             "\nUna lista de autorizaciones vacía puede ser normal. Consulta el estado de cada nombre en DNS dinámico. " +

@@ -51,23 +51,23 @@ public partial class VentanaSenalesWpf : FluentWindow {
         }
         this.guardando = true;
         try {
-            Dictionary<string, object?> d = new();
+            Dictionary<string, object?> campos = new();
             if (this.AplicarHabilitacion.IsChecked == true) {
-                d.Add("habilitada", this.Habilitada.IsChecked == true);
+                campos.Add("habilitada", this.Habilitada.IsChecked == true);
             }
             if (this.AplicarVentana.IsChecked == true) {
-                d.Add("ventana_segundos", int.Parse(this.Ventana.Text, NumberStyles.Integer, CultureInfo.CurrentCulture));
+                campos.Add("ventana_segundos", int.Parse(this.Ventana.Text, NumberStyles.Integer, CultureInfo.CurrentCulture));
             }
             if (this.AplicarHisteresis.IsChecked == true) {
-                d.Add("histeresis_puntos", decimal.Parse(this.Histeresis.Text, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.CurrentCulture));
+                campos.Add("histeresis_puntos", decimal.Parse(this.Histeresis.Text, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.CurrentCulture));
             }
             if (this.AplicarMantenimiento.IsChecked == true) {
-                d.Add("trazabilidad_segundos", int.Parse(this.Mantenimiento.Text, NumberStyles.Integer, CultureInfo.CurrentCulture));
+                campos.Add("trazabilidad_segundos", int.Parse(this.Mantenimiento.Text, NumberStyles.Integer, CultureInfo.CurrentCulture));
             }
             if (this.AvanzadoRed.Visibility == Visibility.Visible && this.AplicarPublicacion.IsChecked == true) {
-                d.Add("emitir_sin_medicion_valida", this.EmitirSinValida.IsChecked == true);
+                campos.Add("emitir_sin_medicion_valida", this.EmitirSinValida.IsChecked == true);
             }
-            this.Cuerpo = EdicionWpf.Senales(this.filas, d, this.vista);
+            this.Cuerpo = EdicionWpf.Senales(this.filas, campos, this.vista);
             if (this.GuardarSolicitado is null || await this.GuardarSolicitado(this.Cuerpo)) {
                 if (this.IsVisible) {
                     this.DialogResult = true;
