@@ -8,7 +8,7 @@ using Wpf.Ui.Controls;
 
 namespace Renvedor.InterfazWpf;
 
-/// <summary>Fila de las listas de señales y de concesiones DDNS. <see cref="Grupo"/> es la hora local de la
+/// <summary>Fila de las listas de señales y de concesiones DDNS. <see cref="Fecha"/> es la hora local de la
 /// medida (o de la última actualización remota de la concesión), la columna «hora local» de la lista.
 /// Las filas que siguen existiendo se conservan entre consultas y solo se actualizan.</summary>
 internal sealed class FilaCatalogoWpf : INotifyPropertyChanged
@@ -20,7 +20,7 @@ internal sealed class FilaCatalogoWpf : INotifyPropertyChanged
     public string Nombre { get; private set; } = "";
     public string Estado { get; private set; } = "";
     public string Calidad { get; private set; } = "";
-    public string Grupo { get; private set; } = "";
+    public string Fecha { get; private set; } = "";
     public string Ruta { get; private set; } = "";
     public string Detalle { get; private set; } = "";
     public string NivelEstado { get; private set; } = "Neutro";
@@ -51,7 +51,7 @@ internal sealed class FilaCatalogoWpf : INotifyPropertyChanged
             NivelEstado = EstadoVisualWpf.Senal(fila),
             EsNicBasica = categoria == "sistema" && clave is "red_recepcion" or "red_transmision",
             Ruta = categoria + " / " + clave + (tag.Length > 0 ? " / " + tag : ""),
-            Grupo = observacion.Count == 0 ? "Sin fecha de registro" : FechasWpf.Local(ConsultorWpf.Texto(observacion, "observadoEnUtc")),
+            Fecha = observacion.Count == 0 ? "Sin fecha de registro" : FechasWpf.Local(ConsultorWpf.Texto(observacion, "observadoEnUtc")),
             Calidad = observacion.Count > 0 ? ModeloInicioWpf.Humanizar(ConsultorWpf.Texto(observacion, "calidad")) : ModeloInicioWpf.Humanizar(estado)
         };
         resultado.Nombre = (categoria == "sistema" ? clave switch
@@ -103,7 +103,7 @@ internal sealed class FilaCatalogoWpf : INotifyPropertyChanged
             Ruta = modo.Length == 0 ? "Sin configurar en este equipo" : TextoOpcionDdnsWpf.Describir(modo) + (modo == "declarada" ? " · " + (alias.Length > 0 ? alias : nic) : ""),
             Estado = PresentacionDdnsWpf.Describir(estado),
             Calidad = Equals(remoto.ContainsKey("vigente") ? remoto["vigente"] : null, true) ? "Vigente" : "No vigente",
-            Grupo = FechasWpf.Local(ConsultorWpf.Texto(DatosWpf.Objeto(remoto, "timestamps"), "actualizadaEnUtc")),
+            Fecha = FechasWpf.Local(ConsultorWpf.Texto(DatosWpf.Objeto(remoto, "timestamps"), "actualizadaEnUtc")),
             NivelEstado = EstadoVisualWpf.Clasificar(estado)
         };
         resultado.Detalle = "Autorización DNS: " + resultado.Identidad + "\nVersión remota: " + ConsultorWpf.Texto(remoto, "version") +
@@ -122,10 +122,10 @@ internal sealed class FilaCatalogoWpf : INotifyPropertyChanged
 
     internal void ActualizarDesde(FilaCatalogoWpf otra)
     {
-        Nombre = otra.Nombre; Estado = otra.Estado; Calidad = otra.Calidad; Grupo = otra.Grupo; Ruta = otra.Ruta; Detalle = otra.Detalle;
+        Nombre = otra.Nombre; Estado = otra.Estado; Calidad = otra.Calidad; Fecha = otra.Fecha; Ruta = otra.Ruta; Detalle = otra.Detalle;
         NivelEstado = otra.NivelEstado; Habilitada = otra.Habilitada; EsNicBasica = otra.EsNicBasica; TieneMedicionNic = otra.TieneMedicionNic;
         serieReciente = otra.serieReciente; familia = otra.familia; relevancia = otra.relevancia; recurso = otra.recurso;
-        foreach (var propiedad in new[] { nameof(Nombre), nameof(Estado), nameof(Calidad), nameof(Grupo), nameof(Ruta), nameof(Detalle), nameof(NivelEstado),
+        foreach (var propiedad in new[] { nameof(Nombre), nameof(Estado), nameof(Calidad), nameof(Fecha), nameof(Ruta), nameof(Detalle), nameof(NivelEstado),
                      nameof(Habilitada), nameof(EsNicBasica), nameof(TieneMedicionNic), nameof(SerieReciente), nameof(Familia), nameof(Relevancia), nameof(Recurso) })
             Notificar(propiedad);
     }

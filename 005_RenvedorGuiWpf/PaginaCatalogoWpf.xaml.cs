@@ -40,7 +40,7 @@ public partial class PaginaCatalogoWpf : UserControl
         autoVista.LiveGroupingProperties.Add(nameof(FilaCatalogoWpf.Recurso));
         autoVista.IsLiveGrouping = true;
         autoVista.LiveFilteringProperties.Add(nameof(FilaCatalogoWpf.Nombre));
-        autoVista.LiveFilteringProperties.Add(nameof(FilaCatalogoWpf.Grupo));
+        autoVista.LiveFilteringProperties.Add(nameof(FilaCatalogoWpf.Fecha));
         autoVista.IsLiveFiltering = true;
         autoVista.LiveFilteringProperties.Add(nameof(FilaCatalogoWpf.Estado));
         autoVista.LiveFilteringProperties.Add(nameof(FilaCatalogoWpf.Habilitada));
@@ -200,7 +200,7 @@ public partial class PaginaCatalogoWpf : UserControl
         if (estado == "habilitadas" && fila.Habilitada != true) return false;
         if (estado == "desactivadas" && fila.Habilitada is not false) return false;
         if (palabras.Length == 0) return true;
-        string texto = fila.Nombre + " " + fila.Grupo + " " + fila.Relevancia.Nombre + " " + fila.Estado + " " + fila.Calidad + " " + fila.Identidad.Replace('\0', ' ');
+        string texto = fila.Nombre + " " + fila.Fecha + " " + fila.Relevancia.Nombre + " " + fila.Estado + " " + fila.Calidad + " " + fila.Identidad.Replace('\0', ' ');
         return texto.IndexOf(palabras, StringComparison.CurrentCultureIgnoreCase) >= 0;
     }
 
