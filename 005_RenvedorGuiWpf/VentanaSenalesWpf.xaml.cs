@@ -31,9 +31,9 @@ public partial class VentanaSenalesWpf : FluentWindow {
         this.Habilitada.IsChecked = Equals(filas[0]["habilitada"], true);
         this.Ventana.Text = Convert.ToString(filas[0]["ventana_segundos"], CultureInfo.CurrentCulture);
         this.Histeresis.Text = Convert.ToString(filas[0]["histeresis_puntos"], CultureInfo.CurrentCulture);
-        this.Mantenimiento.Text = Convert.ToString(filas[0]["trazabilidad_segundos"], CultureInfo.CurrentCulture);
+        this.Trazabilidad.Text = Convert.ToString(filas[0]["trazabilidad_segundos"], CultureInfo.CurrentCulture);
         this.AplicarHabilitacion.IsChecked = this.AplicarVentana.IsChecked = this.AplicarHisteresis.IsChecked =
-            this.AplicarMantenimiento.IsChecked = filas.Count == 1;
+            this.AplicarTrazabilidad.IsChecked = filas.Count == 1;
         IReadOnlyDictionary<string, object?> definiciones = DatosWpf.Objeto(vista.Configuracion, "valores_predeterminados");
         this.Minimos.Text = "Mínimo de ventana por definición: " + string.Join("; ", filas
             .Select(f => ConsultorWpf.Texto(f, "clave")).Distinct()
@@ -61,8 +61,8 @@ public partial class VentanaSenalesWpf : FluentWindow {
             if (this.AplicarHisteresis.IsChecked == true) {
                 campos.Add("histeresis_puntos", decimal.Parse(this.Histeresis.Text, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.CurrentCulture));
             }
-            if (this.AplicarMantenimiento.IsChecked == true) {
-                campos.Add("trazabilidad_segundos", int.Parse(this.Mantenimiento.Text, NumberStyles.Integer, CultureInfo.CurrentCulture));
+            if (this.AplicarTrazabilidad.IsChecked == true) {
+                campos.Add("trazabilidad_segundos", int.Parse(this.Trazabilidad.Text, NumberStyles.Integer, CultureInfo.CurrentCulture));
             }
             if (this.AvanzadoRed.Visibility == Visibility.Visible && this.AplicarPublicacion.IsChecked == true) {
                 campos.Add("emitir_sin_medicion_valida", this.EmitirSinValida.IsChecked == true);
