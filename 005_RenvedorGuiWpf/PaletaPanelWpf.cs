@@ -32,7 +32,7 @@ internal static class PaletaPanelWpf
             else
             {
                 brocha = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(color.Value));
-                ((System.Windows.Media.SolidColorBrush)brocha).Freeze();
+                brocha.Freeze();
             }
 
             aplicacion.Resources[color.Key] = brocha;
