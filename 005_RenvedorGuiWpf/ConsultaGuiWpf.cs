@@ -293,7 +293,7 @@ namespace Renvedor.InterfazWpf
             Seleccion = ConsultorWpf.Texto(fuente, "seleccion");
             Direccion = ConsultorWpf.Texto(fuente, "direccion");
             if (Seleccion.Length == 0) Seleccion = "unica";
-            ReconfirmacionNecesaria = Equals(local.ContainsKey("necesita_reconfirmar") && local["necesita_reconfirmar"] is object valorReconfirmar ? valorReconfirmar : null, true) ||
+            ReconfirmacionNecesaria = Equals(local.ContainsKey("necesita_reconfirmar") ? local["necesita_reconfirmar"] : null, true) ||
                 ConsultorWpf.Texto(local, "estado") == "inactiva_sin_autoridad";
         }
     }

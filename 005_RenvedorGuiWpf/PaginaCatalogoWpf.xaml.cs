@@ -54,8 +54,7 @@ public partial class PaginaCatalogoWpf : UserControl
         {
             var a = (uno as CollectionViewGroup)?.Name as GrupoCatalogoWpf ?? uno as GrupoCatalogoWpf;
             var b = (otro as CollectionViewGroup)?.Name as GrupoCatalogoWpf ?? otro as GrupoCatalogoWpf;
-            int orden = a?.Orden ?? 0;
-            return orden.CompareTo(b?.Orden ?? 0);
+            return (a?.Orden ?? 0).CompareTo(b?.Orden ?? 0);
         }
     }
 
