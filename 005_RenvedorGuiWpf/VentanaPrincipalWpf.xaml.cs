@@ -32,7 +32,7 @@ public partial class VentanaPrincipalWpf : FluentWindow
     private bool ddnsVisible;
     private bool diagnosticoVisible;
     private bool leyendoRechazados;
-    private readonly IFuenteConsultaWpf fuenteDiagnostico;
+    private readonly IFuenteConsultaWpf fuente;
     private bool editorDdnsAbierto;
     private VistaDdnsWpf? ultimaDdns;
     private VistaWpf? autoridadDdns;
@@ -152,7 +152,7 @@ public partial class VentanaPrincipalWpf : FluentWindow
             ActualizarDisponibilidadAdministrativa();
             try
             {
-                var respuesta = await fuenteDiagnostico.Consultar("GetRejected",
+                var respuesta = await fuente.Consultar("GetRejected",
                     new Dictionary<string, object?> { ["limit"] = 100L }, cancelar.Token);
                 if (terminando) return;
                 var elementos = DiagnosticoWpf.Rechazados(respuesta, vista);
@@ -511,7 +511,7 @@ public partial class VentanaPrincipalWpf : FluentWindow
             var consulta = new Dictionary<string, object?>
             { ["identity"] = new Dictionary<string, object?>
                 { ["categoria"] = fila["categoria"], ["clave"] = fila["clave"], ["tag"] = fila["tag"] } };
-            var respuesta = await fuenteDiagnostico.Consultar("GetSignalReadings", consulta, cancelacion.Token);
+            var respuesta = await fuente.Consultar("GetSignalReadings", consulta, cancelacion.Token);
             if (terminando || solicitud != solicitudHistorico ||
                 !ReferenceEquals(autoridad, UltimaVista) || identidad != PaginaSenales.IdentidadSeleccionada) return;
             if (ConsultorWpf.Texto(respuesta, "serviceInstanceId") != autoridad.Instancia ||
@@ -612,11 +612,11 @@ public partial class VentanaPrincipalWpf : FluentWindow
     private async void AlSenalesExternas()
     {
         if (administrando || terminando || operacionPendiente is not null || UltimaVista?.Disponible != true) return;
-        var listado = new VentanaListadoExternasWpf(fuenteDiagnostico) { Owner = this };
+        var listado = new VentanaListadoExternasWpf(fuente) { Owner = this };
         listado.RevisarSolicitado = async id =>
         {
             var autoridad = UltimaVista;
-            var editor = new VentanaExternasWpf(fuenteDiagnostico, id) { Owner = listado };
+            var editor = new VentanaExternasWpf(fuente, id) { Owner = listado };
             editor.GuardarSolicitado = cuerpo => SolicitarMutacion(autoridad, "ApplyExternalSignal", cuerpo, editor);
             editor.ShowDialog();
             await RecargarTrasOperacion();
@@ -636,7 +636,7 @@ public partial class VentanaPrincipalWpf : FluentWindow
         InitializeComponent();
         AjusteVentanasWpf.Configurar(this);
         DataContext = Modelo;
-        fuenteDiagnostico = fuente;
+        this.fuente = fuente;
         SeriesRecientes = new CatalogoSeriesRecientesWpf(Modelo.CpuReciente, Modelo.RamReciente);
         PaginaSenales.BuscarSerieReciente = identidad =>
             Modelo.VisibilidadRecientes != Visibility.Visible ? null : SeriesRecientes.Buscar(identidad);
@@ -710,7 +710,7 @@ public partial class VentanaPrincipalWpf : FluentWindow
             }
             try
             {
-                var respuesta = await fuenteDiagnostico.Consultar("GetLatestReading",
+                var respuesta = await fuente.Consultar("GetLatestReading",
                     new Dictionary<string, object?> { ["categoria"] = "sistema", ["clave"] = clave, ["tag"] = null },
                     cancelar.Token);
                 if (terminando) break;
