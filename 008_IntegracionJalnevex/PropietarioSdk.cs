@@ -63,7 +63,7 @@ namespace Renvedor.IntegracionSdk
         /// <summary>Entrega la gobernanza vigente sin llamar al SDK.</summary>
         public CatalogoDdns ConsultarCatalogoDdns() { return catalogoDdns; }
 
-        /// <summary>Ejecuta en T16 las precondiciones y la lectura completa del catálogo.</summary>
+        /// <summary>Ejecuta las precondiciones y la lectura completa del catálogo.</summary>
         public void ProcesarDdns(bool suspendida = false, long versionEnergia = 0)
         {
             JalnevexClient actual; Guid identidad; CancellationToken token;
