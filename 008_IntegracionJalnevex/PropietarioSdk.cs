@@ -146,7 +146,7 @@ namespace Renvedor.IntegracionSdk
             catch (Exception error)
             {
                 JalnevexApiException api = error as JalnevexApiException;
-                string codigo = error is ErrorCatalogoDdns projected ? projected.Codigo
+                string codigo = error is ErrorCatalogoDdns errorCatalogo ? errorCatalogo.Codigo
                     : api?.HasMalformedResponse == true ? "ddns_respuesta_invalida"
                     : api?.StatusCode == 403 ? "ddns_acceso_denegado"
                     : error is OperationCanceledException || error is HttpRequestException
@@ -379,14 +379,14 @@ namespace Renvedor.IntegracionSdk
         /// <summary>Entrega el estado de control y entrega sin llamar al SDK.</summary>
         public EstadoSesionSdk ConsultarEstadoSdk()
         {
-            SaludSdkLocal tercerCuarto = salud;
+            SaludSdkLocal actual = salud;
             lock (puertaEstado)
                 return new EstadoSesionSdk(
-                    conexion, tercerCuarto.Abierto ? entrega : EstadoEntrega.BufferNoDisponible, falloControl, pausa,
-                    rechazos || (tercerCuarto.Estadisticas != null
-                        && tercerCuarto.Estadisticas.Rejected > 0),
+                    conexion, actual.Abierto ? entrega : EstadoEntrega.BufferNoDisponible, falloControl, pausa,
+                    rechazos || (actual.Estadisticas != null
+                        && actual.Estadisticas.Rejected > 0),
                     configuracionSesion, latidos, sesionesPerdidas, codigoControl,
-                    codigoEntrega, tercerCuarto, operacionControl, motivoControl, estadoHttpControl);
+                    codigoEntrega, actual, operacionControl, motivoControl, estadoHttpControl);
         }
 
         public VistaRechazadosSdk ConsultarRechazados() { return rechazados; }
