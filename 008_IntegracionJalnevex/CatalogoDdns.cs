@@ -77,7 +77,7 @@ namespace Renvedor.IntegracionSdk
   {
    if(texto==null)return null;
    int n=0,escalares=0;
-   while(n<texto.Length&&escalares++<256){if(char.IsHighSurrogate(texto[n])&&n+1<texto.Length&&char.IsLowSurrogate(texto[n+1]))n++;n++;}
+   while(n<texto.Length&&escalares++<LimitesDdns.Detalle){if(char.IsHighSurrogate(texto[n])&&n+1<texto.Length&&char.IsLowSurrogate(texto[n+1]))n++;n++;}
    return texto.Substring(0,n);
   }
  }

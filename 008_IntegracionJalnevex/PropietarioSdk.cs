@@ -73,7 +73,7 @@ namespace Renvedor.IntegracionSdk
                 if (Volatile.Read(ref parando) != 0 || Volatile.Read(ref reiniciando) != 0 || suspendida)
                 { InvalidarDdnsDentro(); return; }
                 if (catalogoDdns?.Vigente == true && reloj.TiempoMonotonico - catalogoDdns.CorrectaEn.Value
-                    > TimeSpan.FromSeconds(75))
+                    > TimeSpan.FromSeconds(LimitesDdns.VigenciaSegundos))
                     catalogoDdns = new CatalogoDdns(
                         generacion, clienteDdns, catalogoDdns, catalogoDdns.ConsultaUtc,
                         "ddns_catalogo_no_vigente", false);
@@ -94,7 +94,7 @@ namespace Renvedor.IntegracionSdk
                     actual = cliente;
                 }
                 cancelarDdns = new CancellationTokenSource();
-                cancelarDdns.CancelAfter(TimeSpan.FromSeconds(60));
+                cancelarDdns.CancelAfter(TimeSpan.FromSeconds(LimitesDdns.RecorridoSegundos));
                 identidad = clienteDdns; token = cancelarDdns.Token;
                 consultaDdns = Task.Run(() => LeerCatalogoDdnsAsincrono(actual, identidad, token));
             }
@@ -113,17 +113,17 @@ namespace Renvedor.IntegracionSdk
                 {
                     DdnsPage p;
                     using (var plazo = CancellationTokenSource.CreateLinkedTokenSource(cancelacion))
-                    { plazo.CancelAfter(TimeSpan.FromSeconds(15)); 
-                        p = await actual.GetDdnsPageAsync(100, cursor, plazo.Token).ConfigureAwait(false); }
+                    { plazo.CancelAfter(TimeSpan.FromSeconds(LimitesDdns.SolicitudSegundos)); 
+                        p = await actual.GetDdnsPageAsync(LimitesDdns.Pagina, cursor, plazo.Token).ConfigureAwait(false); }
                     cancelacion.ThrowIfCancellationRequested();
-                    if (p.Concessions.Count > 100) throw new ErrorCatalogoDdns("ddns_respuesta_invalida");
+                    if (p.Concessions.Count > LimitesDdns.Pagina) throw new ErrorCatalogoDdns("ddns_respuesta_invalida");
                     foreach (DdnsConcession c in p.Concessions)
                     {
-                        if (filas.Count >= 10000) throw new ErrorCatalogoDdns("ddns_limite_catalogo");
+                        if (filas.Count >= LimitesDdns.Concesiones) throw new ErrorCatalogoDdns("ddns_limite_catalogo");
                         if (filas.ContainsKey(c.Id)) throw new ErrorCatalogoDdns("ddns_respuesta_invalida");
                         string f = CatalogoDdns.Proyectar(c);
                         bytes += Encoding.UTF8.GetByteCount(f) + 1;
-                        if (bytes > 8388608) throw new ErrorCatalogoDdns("ddns_limite_catalogo");
+                        if (bytes > LimitesDdns.BytesCatalogo) throw new ErrorCatalogoDdns("ddns_limite_catalogo");
                         filas.Add(c.Id, f);
                     }
                     cursor = p.Pagination.NextCursor;
@@ -140,7 +140,7 @@ namespace Renvedor.IntegracionSdk
                         true, new ReadOnlyCollection<string>(filas.Values.ToList()), huella,
                         reloj.AhoraUtc, reloj.TiempoMonotonico,
                         new ReadOnlyCollection<string>(filas.Keys.ToList()));
-                    fallosDdns = 0; siguienteDdns = reloj.TiempoMonotonico + TimeSpan.FromSeconds(60);
+                    fallosDdns = 0; siguienteDdns = reloj.TiempoMonotonico + TimeSpan.FromSeconds(LimitesDdns.ConsultaSegundos);
                 }
             }
             catch (Exception error)
@@ -206,7 +206,7 @@ namespace Renvedor.IntegracionSdk
                         return false;
                     actual = cliente;
                 }
-                cancelarIntencionDdns = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+                cancelarIntencionDdns = new CancellationTokenSource(TimeSpan.FromSeconds(LimitesDdns.SolicitudSegundos));
                 intencionDdns = EnviarIntencionDdnsAsincrono(actual, intencion, cancelarIntencionDdns.Token);
                 tarea = intencionDdns; return true;
             }
