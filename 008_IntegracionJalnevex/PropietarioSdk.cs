@@ -794,7 +794,7 @@ namespace Renvedor.IntegracionSdk
         private static int? Nativo(Exception error)
         {
             SqliteException sql = error as SqliteException;
-            return sql != null ? (int?)sql.SqliteExtendedErrorCode : error.HResult;
+            return sql != null ? sql.SqliteExtendedErrorCode : error.HResult;
         }
 
         public void Dispose()
