@@ -29,7 +29,7 @@ public sealed class MuestraVentana<T> where T : struct {
 public sealed class PeriodoVentana {
     internal PeriodoVentana(InstanteMedicion inicio, InstanteMedicion fin) {
         TimeSpan delta = fin.Monotonico - inicio.Monotonico;
-        InicioUtc = inicio.Utc; FinUtc = fin.Utc; DuracionSegundos = (decimal)delta.Ticks / 10000000m;
+        InicioUtc = inicio.Utc; FinUtc = fin.Utc; DuracionSegundos = (decimal)delta.Ticks / TimeSpan.TicksPerSecond;
         RelojAjustado = ((fin.Utc - inicio.Utc) - delta).Duration() > TimeSpan.FromSeconds(1);
     }
     public DateTimeOffset InicioUtc { get; } public DateTimeOffset FinUtc { get; }
