@@ -143,7 +143,7 @@ namespace Renvedor.Medicion
                 (cambio && calidad != JalnevexTelemetryQuality.Valid)) versionCompleta++;
             bool trazabilidad = ultimaAdmision.HasValue &&
                 lectura.Instante.Monotonico - ultimaAdmision.Value >=
-                    TimeSpan.FromSeconds((double)configuracion.TrazabilidadSegundos);
+                    TimeSpan.FromSeconds(configuracion.TrazabilidadSegundos);
             bool recuperacionPendiente = completa &&
                 (completaAdmitida != versionCompleta || !ultimoComparable.HasValue);
             string criterio;
@@ -228,7 +228,7 @@ namespace Renvedor.Medicion
                 Math.Abs(candidata.ValorContractual - ultimoComparable.Value) >= configuracion.HisteresisPuntos) return true;
             return ultimaAdmision.HasValue &&
                 candidata.ObservadaEn - ultimaAdmision.Value >=
-                    TimeSpan.FromSeconds((double)configuracion.TrazabilidadSegundos);
+                    TimeSpan.FromSeconds(configuracion.TrazabilidadSegundos);
         }
 
         /// <summary>Acepta la candidata solo después de comprometer el almacén y la pendiente.</summary>
