@@ -103,8 +103,8 @@ namespace Renvedor.Medicion
                 else
                 {
                 valor = lectura.Valor ?? -1;
-                if (valor < new decimal(1, 0, 0, true, 2) ||
-                    valor > new decimal(10001, 0, 0, false, 2))
+                if (valor < -0.01m ||
+                    valor > 100.01m)
                 {
                     calidad = JalnevexTelemetryQuality.ReadError;
                     valor = -1;
