@@ -134,7 +134,7 @@ internal static class MetadatosObservacion
             datos.Add("detalle", "No se pudo representar el contexto de la medición.");
             if (causa != null && causas.Contains(causa)) datos.Add("causa_original", causa);
             return new ConstruccionObservacion { MetadatosInvalidos = true,
-                Observacion = Crear(identidad, lectura, -1m, TelemetryQuality.ReadError, Serializar(datos), "No se pudo representar el contexto de la medición.") };
+                Observacion = Crear(identidad, lectura, ValoresSenales.FallbackPorcentual, TelemetryQuality.ReadError, Serializar(datos), "No se pudo representar el contexto de la medición.") };
         }
     }
     private static readonly HashSet<string> causas = new HashSet<string>(new[] {

@@ -89,7 +89,7 @@ namespace Renvedor.Medicion
             if (lectura.Tipo == TipoEvaluacionVentana.Fallo)
             {
                 calidad = JalnevexTelemetryQuality.ReadError;
-                valor = -1;
+                valor = ValoresSenales.FallbackPorcentual;
                 causa = causa ?? "lectura_fallida";
             }
             else if (completa || lectura.Tipo == TipoEvaluacionVentana.Parcial)
@@ -97,7 +97,7 @@ namespace Renvedor.Medicion
                 if (degradadaOculta && !completa)
                 {
                     calidad = JalnevexTelemetryQuality.ReadError;
-                    valor = -1;
+                    valor = ValoresSenales.FallbackPorcentual;
                     causa = causaObservada;
                 }
                 else
@@ -107,7 +107,7 @@ namespace Renvedor.Medicion
                     valor > 100.01m)
                 {
                     calidad = JalnevexTelemetryQuality.ReadError;
-                    valor = -1;
+                    valor = ValoresSenales.FallbackPorcentual;
                     causa = "lectura_inconsistente";
                     completa = false;
                 }
@@ -124,13 +124,13 @@ namespace Renvedor.Medicion
             else if (degradadaOculta)
             {
                 calidad = JalnevexTelemetryQuality.ReadError;
-                valor = -1;
+                valor = ValoresSenales.FallbackPorcentual;
                 causa = causaObservada;
             }
             else if (cambio || lectura.Tipo == TipoEvaluacionVentana.SinIntervalo)
             {
                 calidad = JalnevexTelemetryQuality.Unknown;
-                valor = -1;
+                valor = ValoresSenales.FallbackPorcentual;
                 causa = "sin_intervalo";
             }
             else return null;
@@ -172,7 +172,7 @@ namespace Renvedor.Medicion
             {
                 calidad = JalnevexTelemetryQuality.ReadError;
                 causa = "metadatos_invalidos";
-                valor = -1;
+                valor = ValoresSenales.FallbackPorcentual;
                 criterio = criterioInvalido;
                 completa = false;
                 mismaDegradada = calidadObservada == calidad && causaObservada == causa;
