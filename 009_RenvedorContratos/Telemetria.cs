@@ -19,7 +19,7 @@ public sealed class DefinicionSenal {
     public TipoRecursoSenal TipoRecurso { get; }
     public decimal HisteresisInicial { get; }
     public int VentanaMinimaSegundos { get; }
-    internal DefinicionSenal(string clave, TipoRecursoSenal tipoRecurso, decimal histeresisInicial) { Clave=clave; TipoRecurso=tipoRecurso; HisteresisInicial=histeresisInicial; VentanaMinimaSegundos=60; }
+    internal DefinicionSenal(string clave, TipoRecursoSenal tipoRecurso, decimal histeresisInicial) { Clave=clave; TipoRecurso=tipoRecurso; HisteresisInicial=histeresisInicial; VentanaMinimaSegundos=ValoresSenales.VentanaMinimaSegundos; }
     public TelemetrySignalDefinition CrearDefinicionSdk(IdentidadSenal identidad) {
         if (identidad == null || identidad.Clave != Clave) throw new ArgumentException("La identidad no corresponde a esta métrica.", "identidad");
         return new TelemetrySignalDefinition(identidad.Categoria, identidad.Clave, identidad.TipoDato, identidad.Tag, identidad.Unidad, null, null, null);
@@ -80,7 +80,7 @@ public sealed class ConfiguracionSenal {
         decimal histeresis = LeerNumero(campos, "histeresis_puntos", definicion.HisteresisInicial), trazabilidad = LeerNumero(campos, "trazabilidad_segundos", ValoresSenales.TrazabilidadInicialSegundos);
         if (ventana != decimal.Truncate(ventana) || ventana < definicion.VentanaMinimaSegundos || ventana > ValoresSenales.VentanaMaximaSegundos) throw new ArgumentOutOfRangeException("ventana_segundos", "La duración debe ser entera y respetar los límites de la señal.");
         if (histeresis <= decimal.Zero || histeresis > ValoresSenales.HisteresisMaxima) throw new ArgumentOutOfRangeException("histeresis_puntos", "La histéresis debe ser mayor que cero y como máximo 100.");
-        if (trazabilidad != decimal.Truncate(trazabilidad) || trazabilidad < 60 || trazabilidad > 604800) throw new ArgumentOutOfRangeException("trazabilidad_segundos", "La trazabilidad debe ser entera y respetar sus límites.");
+        if (trazabilidad != decimal.Truncate(trazabilidad) || trazabilidad < ValoresSenales.TrazabilidadMinimaSegundos || trazabilidad > ValoresSenales.TrazabilidadMaximaSegundos) throw new ArgumentOutOfRangeException("trazabilidad_segundos", "La trazabilidad debe ser entera y respetar sus límites.");
         return new ConfiguracionSenal(habilitada,checked((int)ventana),histeresis,checked((int)trazabilidad),red,emitir);
     }
     private static decimal LeerNumero(IDictionary<string, object> campos, string campo, decimal predeterminado) {
