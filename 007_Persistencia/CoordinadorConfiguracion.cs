@@ -148,7 +148,7 @@ namespace Renvedor.Persistencia
                     throw new ErrorConfiguracion("revision_conflictiva", "Cambió la configuración; recargue antes de preparar DDNS.");
                 if (activa.GeneracionBuffer == null || activa.Url == null || !activa.SecretoConfigurado)
                     throw new ErrorConfiguracion("ddns_destino_no_disponible", "Configure primero la conexión del agente.");
-                if (parches == null || parches.Count < 1 || parches.Count > 200 || parches.Select(p => p.Concesion).Distinct(StringComparer.Ordinal).Count() != parches.Count)
+                if (parches == null || parches.Count < 1 || parches.Count > PredeterminadosDdns.MaximoLote || parches.Select(p => p.Concesion).Distinct(StringComparer.Ordinal).Count() != parches.Count)
                     throw new ErrorConfiguracion("configuracion_invalida", "El lote DDNS no es válido.");
                 var candidatas = parches.OrderBy(p => p.Concesion, StringComparer.Ordinal).ToList();
                 var reconfirmaciones = new List<string>();
@@ -205,7 +205,7 @@ namespace Renvedor.Persistencia
                     if (anterior != null) reconciliaciones.Remove(anterior);
                     reconciliaciones.Add(new ReconciliacionDdns(solicitud.Generacion, parche.Concesion, control.Serializar(), anterior?.SolicitudAbandonada, anterior?.HuellaAbandonada));
                 }
-                if (politicas.Count > 10000) throw new ErrorConfiguracion("ddns_limite_politicas", "Se alcanzó el límite local de políticas.");
+                if (politicas.Count > PredeterminadosDdns.Politicas) throw new ErrorConfiguracion("ddns_limite_politicas", "Se alcanzó el límite local de políticas.");
                 var nueva = new ConfiguracionPersistida(activa.Epoca, activa.Revision + 1, activa.Url, activa.Agente,
                     activa.GeneracionBuffer, activa.ConfiguracionGlobalJson, activa.SecretoConfigurado, activa.Ajustes.ToList());
                 var resultado = new ResultadoPersistido(solicitud.Solicitud, solicitud.Huella, actor.Iniciador,

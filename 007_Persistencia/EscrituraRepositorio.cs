@@ -230,7 +230,7 @@ VALUES(@categoria,@clave,@tag,@nativa,@contexto) ON CONFLICT(category,[key],tag_
             "SELECT count(*) FROM ddns_settings WHERE generacion=@g AND concesion_id=@c;",
             "@g",politica.Generacion.ToString("D"),"@c",politica.Concesion),CultureInfo.InvariantCulture)==0 &&
             Convert.ToInt64(RepositorioConfiguracion.Escalar(conexion,transaccion,
-                "SELECT count(*) FROM ddns_settings;"),CultureInfo.InvariantCulture)>=10000)
+                "SELECT count(*) FROM ddns_settings;"),CultureInfo.InvariantCulture)>=PredeterminadosDdns.Politicas)
             throw new ErrorConfiguracion("ddns_limite_politicas","Se alcanzó el límite local de políticas retenidas.");
         IncrementarRevision();
         RepositorioConfiguracion.EjecutarSql(conexion,transaccion,@"INSERT INTO ddns_settings(generacion,concesion_id,url_destino,guid_agente,revision_politica,modo,fuente_json,activa,requiere_reconfirmacion,alias_nativo)
@@ -256,7 +256,7 @@ ON CONFLICT(generacion,concesion_id) DO UPDATE SET revision_politica=excluded.re
             "@g",ficha.Generacion.ToString("D"),"@c",ficha.Concesion),CultureInfo.InvariantCulture)!=0)
             throw new ErrorConfiguracion("ddns_intencion_pendiente","Debe resolver la ficha anterior antes de registrar otra.");
         if(Convert.ToInt64(RepositorioConfiguracion.Escalar(conexion,transaccion,
-            "SELECT COALESCE(sum(bytes_serializados),0) FROM ddns_intentions;"),CultureInfo.InvariantCulture)+bytes>8388608)
+            "SELECT COALESCE(sum(bytes_serializados),0) FROM ddns_intentions;"),CultureInfo.InvariantCulture)+bytes>PredeterminadosDdns.BytesFichas)
             throw new ErrorConfiguracion("ddns_limite_pendientes","No hay capacidad para registrar otra intención durable.");
         RepositorioConfiguracion.EjecutarSql(conexion,transaccion,"INSERT INTO ddns_intentions VALUES(@g,@c,@id,@version,@deseado,@huella,@epoca,@revision,@fuente,@estado,@bytes);",
             "@g",ficha.Generacion.ToString("D"),"@c",ficha.Concesion,"@id",ficha.Solicitud,"@version",ficha.VersionEsperada,

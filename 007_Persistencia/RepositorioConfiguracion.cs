@@ -245,16 +245,16 @@ public EstadoPersistidoDdns LeerDdns() { lock(puerta) { ExigirAbierto();
 try {
 var politicas=new List<PoliticaDdns>(); var fichas=new List<FichaIntencionDdns>(); var decisiones=new List<ReconciliacionDdns>();
 using(var c=CrearComando(conexion,null,"SELECT generacion,concesion_id,url_destino,guid_agente,revision_politica,modo,fuente_json,activa,requiere_reconfirmacion,alias_nativo FROM ddns_settings ORDER BY generacion,concesion_id;")) using(var r=c.ExecuteReader()) while(r.Read()) {
-if(politicas.Count>=10000) throw new ErrorPersistencia("ddns_limite_politicas","El catálogo de políticas excede el límite propio.");
+if(politicas.Count>=PredeterminadosDdns.Politicas) throw new ErrorPersistencia("ddns_limite_politicas","El catálogo de políticas excede el límite propio.");
 var fuente=r.IsDBNull(6)?null:LeerFuenteDdns(r.GetString(6));
 politicas.Add(new PoliticaDdns(Guid.ParseExact(r.GetString(0),"D"),r.GetString(2),Guid.ParseExact(r.GetString(3),"D"),r.GetString(1),r.GetString(5),fuente,r.GetInt64(4),r.GetInt64(7)==1,r.GetInt64(8)==1,r.IsDBNull(9)?null:r.GetString(9)));
 }
 long total=0;
 using(var c=CrearComando(conexion,null,"SELECT generacion,concesion_id,solicitud_id,version_esperada,deseado_json,huella_deseado,epoca_configuracion,revision_politica,referencia_fuente,estado,bytes_serializados FROM ddns_intentions ORDER BY generacion,concesion_id;")) using(var r=c.ExecuteReader()) while(r.Read()) {
 var f=new FichaIntencionDdns(Guid.ParseExact(r.GetString(0),"D"),r.GetString(1),r.GetString(2),r.GetString(3),r.GetString(4),r.GetString(5),Guid.ParseExact(r.GetString(6),"D"),r.GetInt64(7),r.IsDBNull(8)?null:r.GetString(8),r.GetString(9));
-var bytes=BytesFichaDdns(f); if(bytes!=r.GetInt64(10)) throw new ErrorPersistencia("ddns_ficha_inconsistente","La ficha DDNS no coincide con su tamaño registrado."); total+=bytes; if(total>8388608) throw new ErrorPersistencia("ddns_limite_pendientes","Las fichas DDNS exceden el límite propio."); fichas.Add(f);
+var bytes=BytesFichaDdns(f); if(bytes!=r.GetInt64(10)) throw new ErrorPersistencia("ddns_ficha_inconsistente","La ficha DDNS no coincide con su tamaño registrado."); total+=bytes; if(total>PredeterminadosDdns.BytesFichas) throw new ErrorPersistencia("ddns_limite_pendientes","Las fichas DDNS exceden el límite propio."); fichas.Add(f);
 }
-using(var c=CrearComando(conexion,null,"SELECT generacion,concesion_id,decision_json,solicitud_abandonada,huella_abandonada FROM ddns_reconciliation ORDER BY generacion,concesion_id;")) using(var r=c.ExecuteReader()) while(r.Read()) { if(decisiones.Count>=10000) throw new ErrorPersistencia("ddns_limite_politicas","La reconciliación DDNS excede el catálogo propio."); decisiones.Add(new ReconciliacionDdns(Guid.ParseExact(r.GetString(0),"D"),r.GetString(1),r.IsDBNull(2)?null:r.GetString(2),r.IsDBNull(3)?null:r.GetString(3),r.IsDBNull(4)?null:r.GetString(4))); }
+using(var c=CrearComando(conexion,null,"SELECT generacion,concesion_id,decision_json,solicitud_abandonada,huella_abandonada FROM ddns_reconciliation ORDER BY generacion,concesion_id;")) using(var r=c.ExecuteReader()) while(r.Read()) { if(decisiones.Count>=PredeterminadosDdns.Politicas) throw new ErrorPersistencia("ddns_limite_politicas","La reconciliación DDNS excede el catálogo propio."); decisiones.Add(new ReconciliacionDdns(Guid.ParseExact(r.GetString(0),"D"),r.GetString(1),r.IsDBNull(2)?null:r.GetString(2),r.IsDBNull(3)?null:r.GetString(3),r.IsDBNull(4)?null:r.GetString(4))); }
 return new EstadoPersistidoDdns(politicas,fichas,decisiones);
 } catch(Exception error) { throw Clasificar(error); } }
 }
