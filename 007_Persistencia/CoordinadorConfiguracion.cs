@@ -648,12 +648,12 @@ namespace Renvedor.Persistencia
                     throw new ErrorConfiguracion("identidad_conflictiva", "El inventario contiene identidades duplicadas.");
                 var ajustesActuales = activa.Ajustes.ToDictionary(a => a.Identidad);
                 var nuevos = new List<AjustePersistido>();
-                foreach (var parcial in enlaces)
-                    if (ajustesActuales.TryGetValue(parcial.Ajuste.Identidad, out var actual))
-                    { if (actual.NombreOriginal != parcial.Ajuste.NombreOriginal) throw new ErrorConfiguracion("identidad_conflictiva", "Otro nombre original ocupa la identidad estable."); }
+                foreach (var enlace in enlaces)
+                    if (ajustesActuales.TryGetValue(enlace.Ajuste.Identidad, out var actual))
+                    { if (actual.NombreOriginal != enlace.Ajuste.NombreOriginal) throw new ErrorConfiguracion("identidad_conflictiva", "Otro nombre original ocupa la identidad estable."); }
                     else
                     {
-                        var ajuste = parcial.Ajuste;
+                        var ajuste = enlace.Ajuste;
                         var global = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(activa.ConfiguracionGlobalJson);
                         if (ajuste.Configuracion.EsRed && global.ContainsKey("publicacion_red_antecedente_desconocido") && Equals(global["publicacion_red_antecedente_desconocido"], true))
                             ajuste = new AjustePersistido(ajuste.Identidad.Clave, ajuste.NombreOriginal, ajuste.Configuracion, "anterior_desconocida");

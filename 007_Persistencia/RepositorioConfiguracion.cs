@@ -26,12 +26,12 @@ using(var candidata=new FileStream(ruta,FileMode.Open,FileAccess.ReadWrite,FileS
 }
 else if(new[]{ruta,ruta+"-wal",ruta+"-shm",ruta+"-journal"}.Any(File.Exists)) throw new ErrorPersistencia("base_existente","El aprovisionamiento no sobrescribe una base ni sidecars anteriores.");
 propiedad=new FileStream(rutaLock,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
-if(crear) using(var auditoria=new FileStream(ruta,FileMode.CreateNew,FileAccess.ReadWrite,FileShare.None)) {}
+if(crear) using(var archivo=new FileStream(ruta,FileMode.CreateNew,FileAccess.ReadWrite,FileShare.None)) {}
 var config=new SqliteConnectionStringBuilder{DataSource=ruta,Mode=SqliteOpenMode.ReadWrite,Pooling=false,DefaultTimeout=2};
 conexion=new SqliteConnection(config.ToString()); conexion.Open();
 if(!crear) ValidarFormato(conexion);
 EjecutarSql(conexion,null,"PRAGMA busy_timeout=2000; PRAGMA foreign_keys=ON;");
-var mode=Convert.ToString(Escalar(conexion,null,"PRAGMA journal_mode=WAL;"),CultureInfo.InvariantCulture); if(!String.Equals(mode,"wal",StringComparison.OrdinalIgnoreCase)) throw new ErrorPersistencia("base_inaccesible","No se pudo activar WAL en la base propia.");
+var modo=Convert.ToString(Escalar(conexion,null,"PRAGMA journal_mode=WAL;"),CultureInfo.InvariantCulture); if(!String.Equals(modo,"wal",StringComparison.OrdinalIgnoreCase)) throw new ErrorPersistencia("base_inaccesible","No se pudo activar WAL en la base propia.");
 EjecutarSql(conexion,null,"PRAGMA synchronous=FULL;"); if(crear) CrearEsquema(conexion); MigrarEsquema(conexion); MigrarEsquemaDdns(conexion); MigrarEsquemaExternas(conexion); var resultado=new RepositorioConfiguracion(conexion,propiedad,protector,reloj??(() => DateTimeOffset.UtcNow)); resultado.Leer(); resultado.PurgarResultados(); return resultado;
 } catch(Exception error) { if(conexion!=null) conexion.Dispose(); if(propiedad!=null) propiedad.Dispose(); throw Clasificar(error); }
 }
@@ -81,14 +81,14 @@ if(Convert.ToInt64(Escalar(conexion,null,"SELECT schema_version FROM service_met
 }
 public ConfiguracionPersistida Leer() {
 lock(puerta) { ExigirAbierto(); try {
-Guid epoca; long revision; string url,global; Guid? agente,generacion; bool hasSecret;
+Guid epoca; long revision; string url,global; Guid? agente,generacion; bool tieneSecreto;
 using(var comando=CrearComando(conexion,null,"SELECT schema_version,config_epoch,revision,active_url,active_agent_guid,buffer_generation,global_json,secret_blob IS NOT NULL FROM service_meta WHERE id=1;")) using(var lector=comando.ExecuteReader()) {
 if(!lector.Read()) throw new ErrorPersistencia("base_corrupta","Falta la configuración propia única."); if(lector.GetInt64(0)!=4) throw new ErrorPersistencia("formato_incompatible","Versión lógica de configuración incompatible.");
 epoca=Guid.ParseExact(lector.GetString(1),"D"); revision=lector.GetInt64(2); url=lector.IsDBNull(3)?null:lector.GetString(3);
 agente=lector.IsDBNull(4)?(Guid?)null:Guid.ParseExact(lector.GetString(4),"D"); generacion=lector.IsDBNull(5)?(Guid?)null:Guid.ParseExact(lector.GetString(5),"D");
-global=lector.GetString(6); hasSecret=lector.GetInt64(7)==1;
+global=lector.GetString(6); tieneSecreto=lector.GetInt64(7)==1;
 }
-if(epoca==Guid.Empty || revision<0 || (url==null)!=(!agente.HasValue) || (url!=null && !hasSecret)) throw new ErrorPersistencia("configuracion_invalida","La configuración durable no es coherente.");
+if(epoca==Guid.Empty || revision<0 || (url==null)!=(!agente.HasValue) || (url!=null && !tieneSecreto)) throw new ErrorPersistencia("configuracion_invalida","La configuración durable no es coherente.");
 if(url!=null) ValidadorConexion.ValidarDestino(url,agente.Value);
 if(!(new JavaScriptSerializer().DeserializeObject(global) is Dictionary<string,object>)) throw new ErrorPersistencia("configuracion_invalida","La configuración global no es un objeto.");
 var ajustes=new List<AjustePersistido>();
@@ -102,7 +102,7 @@ var ajuste=new AjustePersistido(clave,lector.IsDBNull(7)?null:lector.GetString(7
 if(lector.GetString(0)!=ajuste.Identidad.Categoria || lector.GetString(2)!=(ajuste.Identidad.Tag??"")) throw new ErrorPersistencia("configuracion_invalida","La identidad durable de una señal no coincide con el recurso original.");
 ajustes.Add(ajuste);
 }
-return new ConfiguracionPersistida(epoca,revision,url,agente,generacion,global,hasSecret,ajustes);
+return new ConfiguracionPersistida(epoca,revision,url,agente,generacion,global,tieneSecreto,ajustes);
 } catch(Exception error) { throw Clasificar(error); } }
 }
 public SecretoPreparado PrepararSecreto(string secreto) { RutasRepositorio.ExigirSinImpersonacion(); ValidadorConexion.ValidarSecreto(secreto); return new SecretoPreparado(protector.Proteger(secreto)); }

@@ -21,14 +21,14 @@ namespace Renvedor.Persistencia
             object bloque;
             if (cuerpo.TryGetValue("conexion", out bloque))
             {
-                var con = Objeto(bloque);
-                ExigirCampos(con, new[] { "url", "guid", "secreto" }, true);
-                var urlTexto = Texto(con["url"]);
+                var conexion = Objeto(bloque);
+                ExigirCampos(conexion, new[] { "url", "guid", "secreto" }, true);
+                var urlTexto = Texto(conexion["url"]);
                 Guid guid;
-                if (!Guid.TryParseExact(Texto(con["guid"]), "D", out guid)) throw new ArgumentException("GUID de conexión inválido.");
+                if (!Guid.TryParseExact(Texto(conexion["guid"]), "D", out guid)) throw new ArgumentException("GUID de conexión inválido.");
                 ValidadorConexion.ValidarDestino(urlTexto, guid);
                 urlTexto = new Uri(urlTexto).AbsoluteUri.TrimEnd('/') + "/";
-                var secreto = Objeto(con["secreto"]);
+                var secreto = Objeto(conexion["secreto"]);
                 ExigirCampos(secreto, new[] { "accion", "valor" });
                 if (!secreto.ContainsKey("accion")) throw new ArgumentException("Falta la acción explícita del secreto.");
                 var accion = Texto(secreto["accion"]);
