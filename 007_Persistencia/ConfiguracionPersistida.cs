@@ -75,7 +75,7 @@ namespace Renvedor.Persistencia
             Ajuste = ajuste ?? throw new ArgumentNullException("ajuste");
             if (CatalogoBasico.Obtener(ajuste.Identidad.Clave).TipoRecurso == TipoRecursoSenal.Global ||
                 identidadNativa == null || identidadNativa.Length > 1024 || contextoJson == null || contextoJson.Length > 8192 ||
-                !(new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(contextoJson) as Dictionary<string, object> != null))
+                !(new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(contextoJson) is Dictionary<string, object>))
                 throw new ArgumentException("Enlace de recurso inválido.");
             IdentidadNativa = identidadNativa; ContextoJson = contextoJson;
         }

@@ -851,7 +851,7 @@ namespace Renvedor.Persistencia
             lock (puertaCambios) lock (puerta)
             {
                 autorizar(); ExigirDisponible(); ExigirSinAccionSdk();
-                PrepararExterna(solicitud.Solicitud, solicitud.Epoca, solicitud.Revision, (Dictionary<string, object?>)solicitud.Senal.Campos(true));
+                PrepararExterna(solicitud.Solicitud, solicitud.Epoca, solicitud.Revision, solicitud.Senal.Campos(true));
                 if (activa.Revision == long.MaxValue) throw new ErrorConfiguracion("revision_agotada", "Revisión agotada.");
                 var externas = LeerExternas(activa.ConfiguracionGlobalJson).Where(s => s.Id != solicitud.Senal.Id).Concat(new[] { solicitud.Senal }).OrderBy(s => s.Id).ToArray();
                 var valores = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(activa.ConfiguracionGlobalJson);
