@@ -87,9 +87,9 @@ namespace Jalnevex.SDK
             parsed.GeneratedAtUtc = StateJson.Time(value, "generadaEnUtc");
             parsed.LifePolicy = new AgentLifePolicy(StateJson.Object(value, "politicaVida"));
             object itemsObj; if (!value.TryGetValue("capacidades", out itemsObj) || !(itemsObj is object[])) throw StateJson.Invalid("capacidades");
-            var ignoredMarkers = new Dictionary<string,bool>(StringComparer.Ordinal); var items = new List<AgentDeclaredCapability>();
-            foreach (var raw in (object[])itemsObj) { var item=raw as Dictionary<string,object>; if (item==null) throw StateJson.Invalid("capacidades"); var c=new AgentDeclaredCapability(item); items.Add(c); ignoredMarkers[c.Code]=c.Enabled; }
-            parsed.Capabilities = new System.Collections.ObjectModel.ReadOnlyDictionary<string,bool>(ignoredMarkers);
+            var capabilities = new Dictionary<string,bool>(StringComparer.Ordinal); var items = new List<AgentDeclaredCapability>();
+            foreach (var raw in (object[])itemsObj) { var item=raw as Dictionary<string,object>; if (item==null) throw StateJson.Invalid("capacidades"); var c=new AgentDeclaredCapability(item); items.Add(c); capabilities[c.Code]=c.Enabled; }
+            parsed.Capabilities = new System.Collections.ObjectModel.ReadOnlyDictionary<string,bool>(capabilities);
             parsed.DeclaredCapabilities = items.AsReadOnly();
             return parsed;
         }

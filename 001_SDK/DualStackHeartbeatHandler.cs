@@ -70,11 +70,11 @@ namespace Jalnevex.SDK
                 using (CancellationTokenSource attempt =
                     CancellationTokenSource.CreateLinkedTokenSource(ct))
                 {
-                    bool otherFamilyIsReady = familyIndex + 1 < families.Length &&
+                    bool otherFamilyMayServe = familyIndex + 1 < families.Length &&
                         (!lookups[familyIndex + 1].IsCompleted ||
                          (lookups[familyIndex + 1].Status == TaskStatus.RanToCompletion &&
                           lookups[familyIndex + 1].Result.Any(a => a.AddressFamily == families[familyIndex + 1])));
-                    if (otherFamilyIsReady)
+                    if (otherFamilyMayServe)
                         attempt.CancelAfter(TimeSpan.FromSeconds(firstBudget));
                     try
                     {

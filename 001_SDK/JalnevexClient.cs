@@ -62,10 +62,10 @@ namespace Jalnevex.SDK {
                     checkedOptions.AgentSecret = agentSecret;
                     options.AgentSecret = checkedOptions.CopyAndValidate().AgentSecret;
                 }
-                var gate = authenticationResume;
+                var resume = authenticationResume;
                 authenticationResume = null;
                 authenticationFailure = null;
-                gate.TrySetResult(true);
+                resume.TrySetResult(true);
             }
         }
 
@@ -215,8 +215,8 @@ namespace Jalnevex.SDK {
             double recommended = remote.LifePolicy.HeartbeatIntervalSeconds;
             SetSession(response, started, false);
             recommendedIntervalSeconds=recommended;
-            double below90=Math.Max(1,recommended/2-1);
-            intervalSeconds = Math.Min(below90,options.HeartbeatInterval?.TotalSeconds??below90);
+            double belowHalf=Math.Max(1,recommended/2-1);
+            intervalSeconds = Math.Min(belowHalf,options.HeartbeatInterval?.TotalSeconds??belowHalf);
             configurationRevision = remote.Revision;
             policyRevision = remote.PolicyRevision;
             configuration = remote;
