@@ -283,18 +283,18 @@ namespace Jalnevex.SDK
             if (family != AddressFamily.InterNetwork && family != AddressFamily.InterNetworkV6)
                 throw new ArgumentOutOfRangeException(nameof(family));
             if (!Socket.OSSupportsIPv4 && !Socket.OSSupportsIPv6)
-                throw new SocketException(10047);
+                throw new SocketException((int)SocketError.AddressFamilyNotSupported);
             var hints = new AddressInfo
             {
                 Family = (int)family,
-                SocketType = 1,
-                Protocol = 6
+                SocketType = (int)SocketType.Stream,
+                Protocol = (int)ProtocolType.Tcp
             };
             IntPtr first = IntPtr.Zero;
             try
             {
                 int status = GetAddrInfoW(host, null, ref hints, out first);
-                if (status == 11001 || status == 11004 || status == 10047)
+                if (status == (int)SocketError.HostNotFound || status == (int)SocketError.NoData || status == (int)SocketError.AddressFamilyNotSupported)
                     return new IPAddress[0];
                 if (status != 0) throw new SocketException(status);
                 var addresses = new List<IPAddress>();
@@ -306,7 +306,7 @@ namespace Jalnevex.SDK
                     {
                         ulong length = info.AddressLength.ToUInt64();
                         int expected = family == AddressFamily.InterNetwork ? 16 : 28;
-                        if (length < (ulong)expected) throw new SocketException(10014);
+                        if (length < (ulong)expected) throw new SocketException((int)SocketError.Fault);
                         var raw = new SocketAddress(family, expected);
                         for (int i = 0; i < expected; i++)
                             raw[i] = Marshal.ReadByte(info.Address, i);
