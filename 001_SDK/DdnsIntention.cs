@@ -18,7 +18,7 @@ namespace Jalnevex.SDK
         /// <summary>Canonical decimal version observed immediately before issuing this intention.</summary>
         public string ExpectedVersion { get; private set; }
 
-        /// <summary>Complete index-2 observed or declared desired-state body accepted by the server schema.</summary>
+        /// <summary>Complete observed or declared desired-state body accepted by the server schema.</summary>
         public DdnsDesiredState DesiredState { get; private set; }
 
         /// <summary>Creates an intention without network access; generates a v7 key when omitted.</summary>
